@@ -2,6 +2,9 @@ using BluePrinceQoL.Features;
 using BluePrinceQoL.Util;
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(BluePrinceQoL.Core), "BluePrinceQoL", "1.0.0", "BluePrinceQoL")]
+[assembly: MelonGame("Dogubomb", "Blue Prince")]
+
 namespace BluePrinceQoL;
 
 public class Core : MelonMod

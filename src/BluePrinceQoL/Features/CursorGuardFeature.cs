@@ -175,6 +175,16 @@ namespace BluePrinceQoL.Features
 
         public override bool UpdateWhenDisabled => true;
 
+        public override void OnUpdate()
+        {
+            if (!Enabled)
+            {
+                RestoreAll(); // switched off mid-animation: put the hidden cursor back
+                return;
+            }
+            if (_menuUntil >= 0f) MenuPointer();
+        }
+
         private void MenuPointer()
         {
             if (!_mainMenu.Value || UnityEngine.Time.unscaledTime > _menuUntil)

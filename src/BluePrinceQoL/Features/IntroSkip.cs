@@ -9,7 +9,7 @@ using UnityEngine;
 using Il2Cpp;
 using Il2CppPlayMaker = Il2CppHutongGames.PlayMaker;
 using BluePrinceQoL.Util;
-using Feature = BluePrinceQoL.Core.Feature;
+using Feature = BluePrinceQoL.Features.Feature;
 
 namespace BluePrinceQoL.Features;
 

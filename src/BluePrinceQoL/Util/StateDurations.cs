@@ -29,7 +29,7 @@ internal sealed class StateDurations
     public void Begin(FsmState state) => _cur = new Pending { State = state };
 
     // Multiply a literal duration, keeping at least `min` seconds.
-    public void Scale(FsmFloat? v, float factor, float min, string? what)
+    public void Scale(FsmFloat? v, float factor, float min, string? what = null)
     {
         if (_cur == null || !IsConst(v)) return;
         var o = v!.Value;
@@ -41,7 +41,7 @@ internal sealed class StateDurations
         if (what != null) _cur.Log.Add($"{what} {o:0.##}s -> {n:0.##}s");
     }
 
-    public void Set(FsmFloat? v, float target, string? what)
+    public void Set(FsmFloat? v, float target, string? what = null)
     {
         if (_cur == null || !IsConst(v)) return;
         var o = v!.Value;

@@ -243,7 +243,7 @@ namespace BluePrinceQoL.Features
             string name = state.Name;
             if (owner.name == PlayerObject)
             {
-                if (owner.PathOf() != PlayerPath)
+                if (FsmHooks.PathOf(owner) != PlayerPath)
                     return null;
                 if (name != UnfreezeState && name != FadeUnfreezeState && name != QuickUnfreezeState)
                     return new Info { Kind = Kind.Player };

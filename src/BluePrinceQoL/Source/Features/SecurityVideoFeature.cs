@@ -42,6 +42,26 @@ namespace BluePrinceQoL.Features
             _skipped = false;
         }
 
+        public override void OnUpdate()
+        {
+            _durations.Tick();
+            if (_skipFsm == null || Time.frameCount <= _skipFrame) return;
+
+            // still in the video (else it has left by itself)
+            if (_skipFsm.ActiveStateName == _skipState.Name)
+            {
+                if (_warpFrame < 0 && Time.unscaledTime - _videoAt < WarpTimeout) return; // wait for the trigger's warp
+                // set first: entering the return state shortens its fade-in
+                _skipped = true;
+                _skipFsm.SetState(ReturnState);
+                Core.Log.Msg($"[{Name}] Security video skipped");
+            }
+
+            _skipFsm = null;
+            _skipState = null;
+            _warpFrame = -1;
+        }
+
         protected override void CreatePrefs()
         {
             FsmHooks.BeforeEnter += OnBeforeEnter;
