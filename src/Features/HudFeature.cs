@@ -537,7 +537,7 @@ namespace BluePrinceQoL.Features
         {
             if (_hudGo == null) return false;
             if (!_hudGo.activeInHierarchy) return true;
-            return _hudCuller != null && _hudCuller.CullingType == CullingState.Idle;
+            return _hudCuller != null && _hudCuller.CullingType == CullingState.True;
         }
 
         // "A game menu/screen is open" = UIScreen.AnyOpened. With "show while

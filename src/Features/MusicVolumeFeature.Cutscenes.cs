@@ -24,7 +24,7 @@ namespace BluePrinceQoL.Features
 
         private void RouteCutscenes()
         {
-            return;
+            if (_mixer == null) return;
 
             if (_musicGroup == null || _masterGroup == null)
             {

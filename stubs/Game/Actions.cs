@@ -119,6 +119,7 @@ namespace Il2CppHutongGames.PlayMaker.Actions
         public FsmFloat delay;
         public FsmFloat speed;
         public Il2Cpp.iTween.LoopType loopType;
+        public FsmEvent finishEvent;   // read by name through reflection (PickupSkip)
     }
 
     public class iTweenRotateBy : FsmStateAction

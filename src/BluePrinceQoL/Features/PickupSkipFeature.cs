@@ -71,6 +71,50 @@ namespace BluePrinceQoL.Features
             _holdClicksUntil = 0f;
         }
 
+        // Sends the queued finish events and card clicks a frame after they were queued. Due
+        // entries are taken out first: a send re-enters the state hooks that fill these lists.
+        public override void OnUpdate()
+        {
+            if (_unfreezeKey != KeyCode.None && Input.GetKeyDown(_unfreezeKey))
+                Unfreeze();
+
+            int frame = Time.frameCount;
+            if (_finishes.Count > 0)
+            {
+                var due = _finishes.FindAll(e => e.Item4 < frame);
+                _finishes.RemoveAll(e => e.Item4 < frame);
+                foreach (var (state, fsm, ev, _) in due)
+                    if (InState(fsm, state))
+                        fsm.Event(ev);
+            }
+
+            if (_clicks.Count > 0)
+            {
+                // A delayed Freeze not landed yet: the card waits, until its give-up time.
+                bool held = Time.time < _holdClicksUntil;
+                float now = Time.unscaledTime;
+                var due = _clicks.FindAll(e => e.Item3 < frame && (!held || now > e.Item4));
+                _clicks.RemoveAll(e => e.Item3 < frame && (!held || now > e.Item4));
+                foreach (var (state, fsm, _, _) in due)
+                {
+                    if (!InState(fsm, state))
+                        continue;
+                    if (held)
+                    {
+                        if (!_warnedStuck)
+                            Core.Log.Warning($"[{Name}] card '{fsm.GameObject?.name}' was not auto-clicked"
+                                + " (player freeze still pending); click it to go on");
+                        _warnedStuck = true;
+                        continue;
+                    }
+                    fsm.Event("click");
+                }
+            }
+        }
+
+        private static bool InState(Fsm fsm, FsmState state)
+            => fsm?.ActiveState != null && fsm.ActiveState.Pointer == state.Pointer;
+
         #endregion
 
         #region Hooks

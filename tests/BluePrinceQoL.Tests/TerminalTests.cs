@@ -1,0 +1,59 @@
+using Il2Cpp;
+using Il2CppHutongGames.PlayMaker;
+using Il2CppHutongGames.PlayMaker.Actions;
+using UnityEngine;
+using Xunit;
+
+namespace BluePrinceQoL.Tests;
+
+public class TerminalTests
+{
+    private static GetKeyDown Key(KeyCode k, string evt) => new() { key = k, sendEvent = FsmEvent.GetFsmEvent(evt) };
+
+    [Fact]
+    public void TextIsInstantAndNumberedAndKeysPickOptions()
+    {
+        Mod.Scene();
+        const string screen = "UI OVERLAY CAM/Computer System/Menu Screen";
+        var tw = new StringTypewriter
+        {
+            baseString = "OPEN FILES\n\nSETTINGS\n\nLOG OUT", resultString = new FsmString(),
+            finishEvent = FsmEvent.GetFsmEvent("FINISHED")
+        };
+        var text = World.Fsm(screen + "/Text");
+        text.State("Type", tw).On("FINISHED", "Done");
+        text.State("Done").On("FINISHED", "Wrong");
+        text.State("Wrong");
+        var cursor = World.Fsm(screen + "/Cursor");
+        string[] opts = ["A", "B", "C"], ends = ["Files", "Settings", "Goodbye"];
+        for (int i = 0; i < 3; i++)
+        {
+            var s = cursor.State(opts[i], Key(KeyCode.Return, "sel"), Key(KeyCode.DownArrow, "down"),
+                Key(KeyCode.UpArrow, "up")).On("sel", ends[i]);
+            if (i < 2) s.On("down", opts[i + 1]);
+            if (i > 0) s.On("up", opts[i - 1]);
+        }
+        foreach (var e in ends) cursor.State(e);
+        Mod.Frame();
+
+        text.Fsm.SetState("Type");
+        Assert.Equal("1. OPEN FILES\n\n2. SETTINGS\n\n3. LOG OUT", tw.resultString.Value);
+        Assert.Equal("Type", text.ActiveStateName);
+        Mod.Frame();
+        Assert.Equal("Done", text.ActiveStateName);
+
+        // Left the state before the frame: the finish event is not sent.
+        text.Fsm.SetState("Type");
+        text.Fsm.SetState("Done");
+        Mod.Frame();
+        Assert.Equal("Done", text.ActiveStateName);
+
+        cursor.Fsm.SetState("A");
+        Mod.Press(KeyCode.Alpha2);
+        Assert.Equal("Settings", cursor.ActiveStateName);
+
+        cursor.Fsm.SetState("A");
+        Mod.Press(KeyCode.Escape);
+        Assert.Equal("Goodbye", cursor.ActiveStateName);
+    }
+}
