@@ -1,9 +1,4 @@
-using System;
-using System.Collections.Generic;
-using BluePrinceQoL.Util;
 using Il2CppHutongGames.PlayMaker;
-using Il2CppHutongGames.PlayMaker.Actions;
-using MelonLoader;
 using UnityEngine;
 
 namespace BluePrinceQoL.Features;

@@ -1,14 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.Reflection;
-using System.Text;
 using BluePrinceQoL.Util;
-using MelonLoader;
 using UnityEngine;
 using UnityEngine.Audio;
-using UnityEngine.UI;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace BluePrinceQoL.Features
 {

@@ -1,12 +1,6 @@
 // The second half of the stairs skip: once the down state has entered, its tweens have read their shortened
 // times (restore them) and the move's destinations can be read; the up state ends the warp and fades back in.
-using BluePrinceQoL;
-using BluePrinceQoL.Util;
-using MelonLoader;
-using UnityEngine;
 using Il2CppHutongGames.PlayMaker;
-using Il2CppHutongGames.PlayMaker.Actions;
-using Il2CppDG.Tweening;
 
 namespace BluePrinceQoL.Features;
 

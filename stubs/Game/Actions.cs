@@ -71,7 +71,6 @@ namespace Il2CppHutongGames.PlayMaker.Actions
         public FsmOwnerDefault gameObject;
         public FsmString fsmName;
         public FsmString variableName;
-        public FsmBool storeValue;
         public bool everyFrame;
     }
 
@@ -80,7 +79,6 @@ namespace Il2CppHutongGames.PlayMaker.Actions
         public FsmOwnerDefault gameObject;
         public FsmString fsmName;
         public FsmString variableName;
-        public FsmGameObject storeValue;
         public bool everyFrame;
     }
 
@@ -107,7 +105,6 @@ namespace Il2CppHutongGames.PlayMaker.Actions
     {
         public FsmOwnerDefault gameObject;
         public FsmString childName;
-        public FsmGameObject storeResult;
     }
 
     public class iTweenScaleTo : FsmStateAction
@@ -125,7 +122,6 @@ namespace Il2CppHutongGames.PlayMaker.Actions
     public class iTweenRotateBy : FsmStateAction
     {
         public FsmOwnerDefault gameObject;
-        public FsmVector3 vector;
         public FsmFloat time;
         public FsmFloat delay;
         public FsmFloat speed;
@@ -134,7 +130,6 @@ namespace Il2CppHutongGames.PlayMaker.Actions
     public class iTweenRotateAdd : FsmStateAction
     {
         public FsmOwnerDefault gameObject;
-        public FsmVector3 vector;
         public FsmFloat time;
         public FsmFloat delay;
         public FsmFloat speed;
@@ -198,28 +193,24 @@ namespace Il2CppHutongGames.PlayMaker.Actions
     public class SetPosition : FsmStateAction
     {
         public FsmOwnerDefault gameObject;
-        public FsmVector3 vector;
         public bool everyFrame;
     }
 
     public class GetPosition : FsmStateAction
     {
         public FsmOwnerDefault gameObject;
-        public FsmVector3 vector;
         public bool everyFrame;
     }
 
     public class SetRotation : FsmStateAction
     {
         public FsmOwnerDefault gameObject;
-        public FsmVector3 vector;
         public bool everyFrame;
     }
 
     public class GetRotation : FsmStateAction
     {
         public FsmOwnerDefault gameObject;
-        public FsmVector3 vector;
         public bool everyFrame;
     }
 
@@ -227,20 +218,17 @@ namespace Il2CppHutongGames.PlayMaker.Actions
     {
         public KeyCode key;
         public FsmEvent sendEvent;
-        public FsmBool storeResult;
     }
 
     public class GetKeyUp : FsmStateAction
     {
         public KeyCode key;
         public FsmEvent sendEvent;
-        public FsmBool storeResult;
     }
 
     public class GetKey : FsmStateAction
     {
         public KeyCode key;
-        public FsmBool storeResult;
         public bool everyFrame;
     }
 
@@ -251,15 +239,12 @@ namespace Il2CppHutongGames.PlayMaker.Actions
 
     public class AnyKeyStoreString : FsmStateAction
     {
-        public FsmString storeString;
     }
 
     public class ActivateGameObject : FsmStateAction
     {
         public FsmOwnerDefault gameObject;
         public FsmBool activate;
-        public FsmBool recursive;
-        public bool resetOnExit;
         public bool everyFrame;
     }
 
@@ -271,8 +256,6 @@ namespace Il2CppHutongGames.PlayMaker.Actions
 
     public class SetStringValue : FsmStateAction
     {
-        public FsmString stringVariable;
-        public FsmString stringValue;
     }
 
     public class FloatOperator : FsmStateAction
@@ -282,7 +265,6 @@ namespace Il2CppHutongGames.PlayMaker.Actions
         public FsmFloat float1;
         public FsmFloat float2;
         public Operation operation;
-        public FsmFloat storeResult;
         public bool everyFrame;
     }
 

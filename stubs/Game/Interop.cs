@@ -53,14 +53,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public static implicit operator Il2CppReferenceArray<T>(T[] items) => items == null ? null : new(items);
     }
-
-    public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
-    {
-        public Il2CppStructArray(long size) : base(new T[size]) { }
-        public Il2CppStructArray(T[] items) : base(items) { }
-
-        public static implicit operator Il2CppStructArray<T>(T[] items) => items == null ? null : new(items);
-    }
 }
 
 namespace Il2CppSystem

@@ -38,7 +38,7 @@ namespace Il2CppHutongGames.PlayMaker
         public void Event(string fsmEventName)
         {
             var t = ActiveState?.Transitions.FirstOrDefault(x => x.EventName == fsmEventName);
-            var to = t == null ? null : t.ToFsmState ?? GetState(t.ToState);
+            var to = t == null ? null : GetState(t.ToState);
             if (to != null) EnterState(to);
         }
 
@@ -118,7 +118,6 @@ namespace Il2CppHutongGames.PlayMaker
     {
         public FsmEvent FsmEvent { get; set; }
         public string ToState { get; set; } = "";
-        public FsmState ToFsmState { get; set; }
         public string EventName => FsmEvent?.Name ?? "";
     }
 
@@ -264,11 +263,8 @@ namespace Il2CppHutongGames.PlayMaker
         }
 
         public EventTarget target;
-        public FsmBool excludeSelf;
         public FsmOwnerDefault gameObject;
         public FsmString fsmName;
-        public FsmBool sendToChildren;
-        public PlayMakerFSM fsmComponent;
     }
 }
 

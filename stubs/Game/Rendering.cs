@@ -21,7 +21,6 @@ namespace UnityEngine
         public static Texture2D whiteTexture { get; } = new(4, 4);
 
         public void SetPixels32(Color32[] colors) => _pixels = colors;
-        public Color32[] GetPixels32() => _pixels;
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
@@ -33,9 +32,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new() { texture = texture };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new();
     }
 
     public class Material : Object
@@ -114,10 +111,7 @@ namespace UnityEngine
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
 
-        // Clips played in the world, for a host to read.
-        public static readonly List<AudioClip> PlayedAtPoint = new();
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) => PlayedAtPoint.Add(clip);
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
     }
 
     public static class AudioListener
@@ -140,8 +134,6 @@ namespace UnityEngine
 
         public EventType type => EventType.Repaint;
     }
-
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
     public class GUIStyleState
     {
@@ -203,7 +195,6 @@ namespace UnityEngine
         public static void Label(Rect position, string text) => Drawn.Add(text);
         public static void Label(Rect position, string text, GUIStyle style) => Drawn.Add(text);
         public static void DrawTexture(Rect position, Texture image) => DrawnTextures.Add(image);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawnTextures.Add(image);
 
         public static void BeginFrame()
         {
@@ -246,7 +237,6 @@ namespace UnityEngine.Events
         private readonly List<Action> _calls = new();
 
         public void AddListener(Action call) => _calls.Add(call);
-        public void RemoveAllListeners() => _calls.Clear();
 
         public void Invoke()
         {

@@ -16,10 +16,7 @@ namespace UnityEngine.UI
 
     public class LayoutElement : Behaviour
     {
-        public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; }
         public float preferredWidth { get; set; }
-        public float minHeight { get; set; }
         public float preferredHeight { get; set; }
     }
 

@@ -301,8 +301,6 @@ namespace UnityEngine
             _parent.Children.Insert(Math.Clamp(index, 0, _parent.Children.Count), this);
         }
 
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
         public bool IsChildOf(Transform p)
         {
             for (var t = this; t != null; t = t._parent)
@@ -388,9 +386,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public static int Syncs { get; private set; }
-
-        public static void SyncTransforms() => Syncs++;
+        public static void SyncTransforms() { }
     }
 
     public static class Resources
@@ -401,8 +397,6 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.tag == "MainCamera");
     }
 }
@@ -427,10 +421,7 @@ namespace UnityEngine.SceneManagement
         }
     }
 
-    public class AsyncOperation
-    {
-        public bool isDone => false;
-    }
+    public class AsyncOperation { }
 
     public static class SceneManager
     {

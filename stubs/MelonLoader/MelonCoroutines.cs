@@ -20,8 +20,6 @@ public static class MelonCoroutines
             if (!Advance(r)) Running.Remove(r);
     }
 
-    public static void StopAll() => Running.Clear();
-
     private static bool Advance(IEnumerator r)
     {
         if (r.Current is IEnumerator inner && Advance(inner)) return true;

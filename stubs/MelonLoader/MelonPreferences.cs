@@ -92,7 +92,7 @@ public class MelonPreferences_Category
         string? description = null)
     {
         if (GetEntry<T>(identifier) is { } existing) return existing;
-        var e = new MelonPreferences_Entry<T>(identifier, default_value, display_name, description);
+        var e = new MelonPreferences_Entry<T>(identifier, default_value);
         if (MelonPreferences.Saved(Identifier, identifier) is { } saved) e.Deserialize(saved);
         Entries.Add(e);
         return e;
@@ -105,15 +105,8 @@ public class MelonPreferences_Category
 public abstract class MelonPreferences_Entry
 {
     public string Identifier { get; }
-    public string? DisplayName { get; }
-    public string? Description { get; }
 
-    protected MelonPreferences_Entry(string identifier, string? displayName, string? description)
-    {
-        Identifier = identifier;
-        DisplayName = displayName;
-        Description = description;
-    }
+    protected MelonPreferences_Entry(string identifier) => Identifier = identifier;
 
     internal abstract string Serialize();
     internal abstract void Deserialize(string text);
@@ -123,7 +116,6 @@ public class MelonPreferences_Entry<T> : MelonPreferences_Entry
 {
     private T _value;
 
-    public T DefaultValue { get; }
     public MelonEvent<T, T> OnEntryValueChanged { get; } = new();
 
     public T Value
@@ -137,11 +129,7 @@ public class MelonPreferences_Entry<T> : MelonPreferences_Entry
         }
     }
 
-    internal MelonPreferences_Entry(string identifier, T defaultValue, string? displayName, string? description)
-        : base(identifier, displayName, description)
-    {
-        _value = DefaultValue = defaultValue;
-    }
+    internal MelonPreferences_Entry(string identifier, T defaultValue) : base(identifier) => _value = defaultValue;
 
     internal override string Serialize() => MelonPreferences.Format(_value);
 

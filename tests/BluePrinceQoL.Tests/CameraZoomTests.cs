@@ -43,7 +43,7 @@ public class CameraZoomTests
             {
                 Name = "State 3", Actions = new FsmStateAction[]
                 {
-                    new FloatOperator { float1 = 2f, float2 = 0.5f, operation = FloatOperator.Operation.Multiply, storeResult = Cam() },
+                    new FloatOperator { float1 = 2f, float2 = 0.5f, operation = FloatOperator.Operation.Multiply },
                     clamp, new DotweenMoveTransformTo { duration = Cam() },
                     new Probe(() => seen = (clamp.minValue.Value, clamp.maxValue.Value)),
                 },

@@ -12,7 +12,7 @@ public class SecurityVideoTests
         Mod.Scene();
         using var _ = Mod.With("SecurityVideo_Enabled", true);
         var room = World.Fsm("Security");
-        var check = room.State("State 3", new GetFsmBool { variableName = "securitydrafted", storeValue = new FsmBool() });
+        var check = room.State("State 3", new GetFsmBool { variableName = "securitydrafted" });
         var trigger = World.Fsm("Enter Trigger - scene");
         var fadeOut = new CameraFadeOut { time = 1f };
         trigger.State("State 5", fadeOut).On("FINISHED", "State 8");

@@ -1,14 +1,4 @@
-using System;
-using System.Collections.Generic;
-using Il2CppDG.Tweening;
 using Il2CppHutongGames.PlayMaker;
-using Il2CppHutongGames.PlayMaker.Actions;
-using Il2CppInterop.Runtime;
-using MelonLoader;
-using UnityEngine;
-using Il2Cpp;
-using Il2CppPlayMaker = Il2CppHutongGames.PlayMaker;
-using BluePrinceQoL.Util;
 
 namespace BluePrinceQoL.Features;
 
