@@ -32,6 +32,7 @@ public class HudTests
         using var visible = Mod.With("Hud_Visible", true);
         GlobalManager();
         Mod.RunUntil(() => GameObject.Find("BluePrinceQoL HUD") != null);
+        Assert.True(Mod.Logged(", with icons"));
         var day = GameObject.Find("BluePrinceQoL HUD/Row/Day").GetComponent<TextMeshProUGUI>();
         var time = GameObject.Find("BluePrinceQoL HUD/Row/Time").GetComponent<TextMeshProUGUI>();
         Assert.Equal(("Day 10  ·  Mon Nov 16", "1:30 PM"), (day.text, time.text));
