@@ -34,7 +34,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected Il2CppArrayBase(T[] items) => Items = items;
 
         public int Length => Items.Length;
-        public int Count => Items.Length;
 
         public T this[int index]
         {

@@ -51,7 +51,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.Copy(parent);
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
-            All.OfType<T>().Where(o => !o.Destroyed && o.InActiveWorld()).ToArray();
+            All.OfType<T>().Where(o => o.InActiveWorld()).ToArray();
 
         internal virtual void OnDestroy()
         {
@@ -89,8 +89,6 @@ namespace UnityEngine
         internal readonly List<Component> Components = new();
         internal Scene Scene;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -119,7 +117,6 @@ namespace UnityEngine
         {
             c.gameObject = this;
             Components.Add(c);
-            c.name = name;
         }
 
         public T GetComponent<T>() where T : class => Components.OfType<T>().FirstOrDefault();
@@ -188,12 +185,11 @@ namespace UnityEngine
         {
             var go = new GameObject(src.name) { activeSelf = src.activeSelf, tag = src.tag };
             map[src] = go;
-            go.Components.Clear();
+            go.transform.OnDestroy(); // the copy's own Transform replaces the new one
             foreach (var c in src.Components)
             {
                 var cc = c.CloneComponent();
                 go.Attach(cc);
-                cc.name = c.name;
                 map[c] = cc;
             }
             foreach (var child in src.transform.Children)
