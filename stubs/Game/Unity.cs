@@ -108,6 +108,12 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component, new()
         {
+            // As in Unity: a RectTransform, or a UI graphic, turns the object's Transform into a RectTransform.
+            if (Components.Count > 0 && (typeof(T) == typeof(RectTransform) || typeof(UI.Graphic).IsAssignableFrom(typeof(T))))
+            {
+                if (transform is not RectTransform) transform.Replace(new RectTransform());
+                if (transform is T rect) return rect;
+            }
             var c = new T();
             Attach(c);
             return c;
@@ -314,6 +320,20 @@ namespace UnityEngine
                 if (t == null) return null;
             }
             return t;
+        }
+
+        // `t` takes this Transform's place on its object and in the hierarchy: parent, sibling order,
+        // children and position.
+        internal void Replace(Transform t)
+        {
+            (t.gameObject, t.localPosition, t.localScale, t.eulerAngles) = (gameObject, localPosition, localScale, eulerAngles);
+            gameObject.Components[0] = t;
+            if (_parent != null) _parent.Children[_parent.Children.IndexOf(this)] = t;
+            (t._parent, _parent) = (_parent, null);
+            foreach (var child in Children) child._parent = t;
+            t.Children.AddRange(Children);
+            Children.Clear();
+            OnDestroy();
         }
 
         internal override Component CloneComponent()

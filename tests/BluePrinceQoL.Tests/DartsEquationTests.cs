@@ -34,9 +34,11 @@ public class DartsEquationTests
         collider.Fsm.SetState("Camera Move 2");
 
         Mod.RunUntil(() => GameObject.Find("BluePrinceQoL DartsEquation") != null);
+        Mod.Frame();
         Assert.Equal("<color=#76CEE5>(</color><color=#76CEE5>+</color>20 <color=#FFF51E>-</color> (5×2)<color=#76CEE5>)<sup>2</sup></color>"
             + " <color=#B47097>×</color> 3<color=#9A9A9A><s> ÷ 9</s></color>",
             GameObject.Find("BluePrinceQoL DartsEquation/Panel/Text").GetComponent<TextMeshProUGUI>().text);
         Assert.Equal((new Color(1f, 0.7f, 0.7f), default(Color)), (Ramp(numbers[0]), Ramp(numbers[1])));
+        Assert.False(Mod.Logged("[ERROR]"));
     }
 }

@@ -14,6 +14,8 @@ public class RunStatsTests
         Mod.Scene();
         using var visible = Mod.With("RunStats_Visible", false);
         using var tint = Mod.With("RunStats_TintColors", false);
+        using var x = Mod.With("RunStats_PosX", 0.1f);
+        using var align = Mod.With("RunStats_Align", "Left");
         var gm = HudTests.GlobalManager();
         foreach (var (n, v) in new[] { ("RoomsInHouse", 12), ("Blue Rooms", 2), ("Green Rooms", 2), ("Bedrooms", 1), ("Hallways", 4),
                      ("Shop Rooms", 1), ("Redrooms", 0), ("Deadend Count", 1), ("Dig count", 2), ("Items Found", 3) })
@@ -37,7 +39,11 @@ public class RunStatsTests
         Assert.Null(GameObject.Find("BluePrinceQoL RunStats"));
         Mod.Press(KeyCode.F10);
         Mod.RunUntil(() => GameObject.Find("BluePrinceQoL RunStats/Text") != null);
+        Mod.Frame();
+        var text = GameObject.Find("BluePrinceQoL RunStats/Text").GetComponent<TextMeshProUGUI>();
         Assert.Equal("Rooms 12/45  ·  Rank 4  ·  B3 G2 P1 O4 Y1 R0 K1  ·  Dead ends 1  ·  Digs 2  ·  Items 3  ·  Doors 2 (1 locked)  ·  <color=#FF4A3D>Steps 8!</color>",
-            GameObject.Find("BluePrinceQoL RunStats/Text").GetComponent<TextMeshProUGUI>().text);
+            text.text);
+        Assert.Equal((0.1f, 0f), (text.rectTransform.anchorMin.x, text.rectTransform.pivot.x));
+        Assert.False(Mod.Logged("[ERROR]"));
     }
 }
