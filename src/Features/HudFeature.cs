@@ -481,7 +481,7 @@ namespace BluePrinceQoL.Features
             if (!float.IsNaN(hoursSince8) && !float.IsInfinity(hoursSince8))
             {
                 // hours since 08:00 -> minutes of day, wrapped into 0..1439
-                long total = (((long)Math.Floor((DayStartHour + hoursSince8) * 60.0)) % 1440 + 1440) % 1440;
+                long total = (((long)Math.Floor(Math.Round((DayStartHour + (double)hoursSince8) * 3600.0) / 60.0)) % 1440 + 1440) % 1440;
                 minute = (int)total;
             }
 

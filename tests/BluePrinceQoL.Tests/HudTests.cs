@@ -41,6 +41,9 @@ public class HudTests
             Mod.Frame();
             Assert.Equal("13:30", time.text);
         }
+        World.Go("SYNKA PROJECT").GetComponent<PlayMakerFSM>().FsmVariables.GetFsmFloat("TEMP HOUR").Value = 0.2f;
+        Mod.Frame();
+        Assert.Equal("8:12 AM", time.text);
 
         // Hidden with the game HUD culled, and by F8 (saved).
         var root = day.transform.root.gameObject;
