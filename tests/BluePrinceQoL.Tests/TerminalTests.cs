@@ -34,6 +34,11 @@ public class TerminalTests
             if (i > 0) s.On("up", opts[i - 1]);
         }
         foreach (var e in ends) cursor.State(e);
+        // A second, 2-option chain: the screen has no labels of its count.
+        cursor.State("D", Key(KeyCode.Return, "sel"), Key(KeyCode.DownArrow, "down")).On("sel", "Yes").On("down", "E");
+        cursor.State("E", Key(KeyCode.Return, "sel"), Key(KeyCode.UpArrow, "up")).On("sel", "No").On("up", "D");
+        cursor.State("Yes");
+        cursor.State("No");
         Mod.Frame();
 
         text.Fsm.SetState("Type");
@@ -55,5 +60,9 @@ public class TerminalTests
         cursor.Fsm.SetState("A");
         Mod.Press(KeyCode.Escape);
         Assert.Equal("Goodbye", cursor.ActiveStateName);
+
+        cursor.Fsm.SetState("D");
+        Mod.Press(KeyCode.Escape);
+        Assert.Equal("No", cursor.ActiveStateName);
     }
 }

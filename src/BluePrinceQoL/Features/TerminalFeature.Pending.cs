@@ -25,7 +25,7 @@ public partial class TerminalFeature {
     // The menu's option labels top to bottom, read from the typewriters on its screen: the
     // first text with exactly count menu lines, or null.
     private string[] Labels(Menu m, int count) {
-        if (_labels.TryGetValue(m.Fsm.Pointer, out string[] cached)) return cached;
+        if (_labels.TryGetValue((m.Fsm.Pointer, count), out string[] cached)) return cached;
         string[] found = null;
         Transform screen = ScreenOf(m.Component.gameObject);
         if (screen != null)
@@ -47,7 +47,7 @@ public partial class TerminalFeature {
                 }
                 if (found != null) break;
             }
-        _labels[m.Fsm.Pointer] = found;
+        _labels[(m.Fsm.Pointer, count)] = found;
         return found;
     }
 }

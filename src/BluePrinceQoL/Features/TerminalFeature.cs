@@ -530,7 +530,7 @@ public partial class TerminalFeature : Feature {
 
     // ---------------- numbering labels ----------------
     private static readonly Regex Numbered = new(@"^\s*\d+[.)]");
-    private readonly Dictionary<IntPtr, string[]> _labels = new();
+    private readonly Dictionary<(IntPtr, int), string[]> _labels = new();
 
     // The trimmed non-empty lines of text when they look like a menu: 2-9 short lines, none
     // starting with markup or already numbered, and with needBlankLines separated by blank lines.
