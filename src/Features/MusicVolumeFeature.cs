@@ -172,6 +172,7 @@ namespace BluePrinceQoL.Features
             _musicGroup = _masterGroup = null;
             _cutsceneSrc = null;
             _nextMixerSearch = 0f;
+            _nextCutsceneSearch = 0f;
             _scaled.Clear();
             _filteredSources.Clear();
             _musicRoots.Clear();

@@ -1,3 +1,4 @@
+using BluePrinceQoL.Example;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -40,6 +41,15 @@ public class MusicVolumeTests
         Mod.Press(KeyCode.F11);
         Assert.InRange(Db(mixer), -6.1f, -5.9f);
         Assert.Equal(0.5f, track.volume, 3);
+        Assert.Same(master, video.outputAudioMixerGroup);
+
+        // A scene loaded right after a search that found no video: the new scene's video is moved on its first frames.
+        UnityEngine.Object.Destroy(video.gameObject);
+        Mod.Frame();
+        MelonHost.LoadScene(Mod.Instance, "Mount Holly Estate");
+        video = World.Go("Audio for Cam").AddComponent<AudioSource>();
+        video.outputAudioMixerGroup = music;
+        Mod.Run(0.1f);
         Assert.Same(master, video.outputAudioMixerGroup);
     }
 
