@@ -189,6 +189,14 @@ namespace Il2CppBluePrince.Inputs
         public UnityEvent OnSelect;
         public UnityEvent OnDeselect;
         public UnityEvent OnUse;
+
+        // Instantiate gives the copy its own copy of the navigation, as Unity does with serialized plain data.
+        internal override Component CloneComponent()
+        {
+            var c = (ControllerSelectable)base.CloneComponent();
+            if (ExplicitNavigation != null) c.ExplicitNavigation = new ExplicitNavigation { UseExplicit = ExplicitNavigation.UseExplicit };
+            return c;
+        }
     }
 
     public class ControllerSelector : MonoBehaviour

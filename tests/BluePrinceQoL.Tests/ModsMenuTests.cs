@@ -42,7 +42,7 @@ public class ModsMenuTests
         var description = new GameObject("Description");
         description.transform.SetParent(look.transform);
         description.AddComponent<TextMeshPro>();
-        Add<UIToggle>($"{Page}/Toggle (Smooth_look)").gameObject.AddComponent<ControllerSelectable>();
+        Add<UIToggle>($"{Page}/Toggle (Smooth_look)").gameObject.AddComponent<ControllerSelectable>().ExplicitNavigation = new() { UseExplicit = true };
         Add<TextMeshPro>($"{Page}/Toggle (Smooth_look)/Toggle Label/Headline Text 1");
         Add<UISlider>($"{Page}/Slider (Look_sensitivity)").gameObject.AddComponent<ControllerSelectable>();
         Add<TextMeshPro>($"{Page}/Slider (Look_sensitivity)/Sens label new/Headline Text 1");
@@ -62,6 +62,8 @@ public class ModsMenuTests
         Assert.Equal(["VOLUME", "MODS", "BACK"], Enumerable.Range(0, layout.childCount).Select(i => layout.GetChild(i).name));
         var selector = Find("SETTINGS").GetComponent<ControllerSelector>();
         Assert.Equal(layout.Find("MODS").GetComponent<ControllerSelectable>(), selector.Selectables[0]);
+        Assert.True(Find("ACCESSIBILITY SUBMENU/ACCESSIBILITY SUBMENUS/MOTION ASSIST SETTINGS/Toggle (Smooth_look)")
+            .GetComponent<ControllerSelectable>().ExplicitNavigation.UseExplicit);   // only the copies lose it
 
         layout.Find("MODS").GetComponent<ControllerSelectable>().OnUse.Invoke();
         var screen = Find("MODS SUBMENU");
