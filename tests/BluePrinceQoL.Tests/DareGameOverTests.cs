@@ -36,4 +36,19 @@ public class DareGameOverTests
         Mod.Frame();
         Assert.Equal(10f, delay.time.Value);
     }
+
+    [Fact]
+    public void NoneSkipKeyWarnedAndMenuDelayKeptAboveItsFloor()
+    {
+        Mod.Scene();
+        using var _ = Mod.With("DareGameOver_SkipKeys", "None");
+        using var __ = Mod.With("DareGameOver_MenuDelay", 0f);
+        Assert.True(Mod.Logged("[DareGameOver] unknown key 'None'"));
+        var menu = World.Fsm("Selector/Main Menu");
+        var delay = World.Wait(10f);
+        menu.State("State 1", delay);
+
+        menu.SetState("State 1");
+        Assert.Equal(0.05f, delay.time.Value);   // 0 s floored at 0.05
+    }
 }

@@ -53,4 +53,31 @@ public class IntroSkipTests
         Mod.Frame();
         Assert.Equal((6f, 2f), (wait.time.Value, fadeIn.time.Value));            // back once DAY moved on
     }
+
+    [Fact]
+    public void CamIntroWithoutMoveTweenLeavesTheDayGlideAloneWithOneWarning()
+    {
+        Mod.Scene();
+        var day = new GameObject("DAY");
+        var dayFsm = day.AddComponent<PlayMakerFSM>().Fsm;
+        var wait = new Wait { time = 6f, finishEvent = FsmEvent.Finished };
+        var fadeIn = new CameraFadeIn { time = 2f };
+        dayFsm.States = new[]
+        {
+            new FsmState(dayFsm) { Name = "Cameras On", Actions = new FsmStateAction[] { wait, fadeIn },
+                Transitions = new[] { new FsmTransition { FsmEvent = FsmEvent.Finished, ToState = "Done" } } },
+            new FsmState(dayFsm) { Name = "Done" },
+        };
+        var cam = Child(day, "Cam Intro 1", "Glide");
+        cam.States[0].Actions = new FsmStateAction[] { new DotweenRotateTransformTo { gameObject = new FsmOwnerDefault(), to = Vector3.zero, duration = 5f } };
+
+        dayFsm.SetState("Cameras On");
+        Assert.Equal((6f, 2f), (wait.time.Value, fadeIn.time.Value));
+        Mod.Run(3f);
+        Assert.Equal("Cameras On", dayFsm.ActiveStateName);                      // no fail-safe FINISHED either
+        dayFsm.SetState("Done");
+        dayFsm.SetState("Cameras On");
+        Assert.Equal((6f, 2f), (wait.time.Value, fadeIn.time.Value));
+        Assert.Single(Mod.Log, l => l.Contains("[IntroSkip] 'DAY/Cam Intro 1' or its DotweenMoveTransformTo actions not found"));
+    }
 }
