@@ -22,4 +22,18 @@ public class SecretGardenTests
         Speedup.Quartered(box.State("Face North", niche), null, niche.duration);
         Speedup.Quartered(box.State("2.7 Sec Wait", nicheWait), null, nicheWait.time);
     }
+
+    [Fact]
+    public void GearUnderTheWrongParentLeftAlone()
+    {
+        using var _ = Speedup.Scene("SecretGarden");
+        var turn1 = new DotweenRotateTransformTo { duration = 2f };
+        var gear1 = World.Fsm("SECRET LEVER/Fountain Gear 1").State("Rotate Gear", turn1);
+        gear1.Fsm.EnterState(gear1);
+        var turn3 = new DotweenRotateTransformTo { duration = 2f };
+        var gear3 = World.Fsm("_GAMEPLAY/Secret Found Gear 3").State("Rotate Gear", turn3);
+        gear3.Fsm.EnterState(gear3);
+        Assert.Equal(2f, turn1.duration.Value);
+        Assert.Equal(2f, turn3.duration.Value);
+    }
 }
