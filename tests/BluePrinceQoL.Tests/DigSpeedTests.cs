@@ -36,4 +36,23 @@ public class DigSpeedTests
         Assert.Equal(1f, fadeIn.time.Value);
         Assert.True(Mod.Logged("[DigSpeed] Dig Engine still busy"));
     }
+
+    [Fact]
+    public void NoDigEngineLeavesTheDigVanillaWithAWarning()
+    {
+        Mod.Scene();
+        var pile = World.Fsm("DIRT PILE (1)");
+        var fadeOut = new CameraFadeOut { time = 1f };
+        var hold = World.Wait(2f);
+        var fadeIn = new CameraFadeIn { time = 1f };
+        pile.State("Dig", new SetFsmBool { variableName = "Detector Shovel", setValue = true }, fadeOut, hold)
+            .On("FINISHED", "Land");
+        pile.State("Land", new SendEvent { sendEvent = FsmEvent.GetFsmEvent("Go") }, fadeIn);
+
+        pile.SetState("Dig");
+        Assert.Equal((1f, 2f), (fadeOut.time.Value, hold.time.Value));
+        pile.Fsm.Event("FINISHED");
+        Assert.Equal(1f, fadeIn.time.Value);
+        Assert.True(Mod.Logged("[DigSpeed] '__SYSTEM/Utility/Dig Engine' FSM not found; digs stay vanilla"));
+    }
 }

@@ -120,6 +120,7 @@ public class DigSpeedFeature : Feature
                 // A previous dig still in flight in the Dig Engine has to come first.
                 if (!DigEngineIdle())
                 {
+                    if (_digEngine == null) break; // not found: DigEngineIdle warned
                     if (!_loggedBusy)
                         Core.Log.Msg("[" + Name + "] Dig Engine still busy with the last reward; this dig keeps the vanilla hold");
                     _loggedBusy = true;
