@@ -64,4 +64,33 @@ public class CameraZoomTests
         Assert.Equal(1f, cover.time.Value);
         Assert.Equal((0.5f, 2f), seen);
     }
+
+    [Fact]
+    public void PlayerTweenOfAnotherShapeWarnsOnceAndStaysVanilla()
+    {
+        Mod.Scene();
+        using var _ = Mod.With("CameraZoom_Speed", 4f);
+        var sender = World.Fsm("Dining Room/C - Dining Room Dishes");
+        sender.State("Zoom", new SendEvent { sendEvent = FsmEvent.GetFsmEvent("CamTarget"), delay = 0f }).On("FINISHED", "Eat");
+        var cover = World.Wait(1f);
+        sender.State("Eat", cover);
+        var player = World.Fsm("FPSController - Prince");
+        var clamp = new FloatClamp { floatVariable = Cam(), minValue = 0.5f, maxValue = 2f };
+        (float, float) seen = default;
+        player.State("State 3",
+            new FloatOperator { float1 = 2f, float2 = 0.5f, operation = FloatOperator.Operation.Add },   // not a Multiply
+            clamp, new DotweenMoveTransformTo { duration = Cam() },
+            new Probe(() => seen = (clamp.minValue.Value, clamp.maxValue.Value)));
+
+        for (var i = 0; i < 2; i++)
+        {
+            sender.SetState("Zoom");
+            player.SetState("State 3");
+            Assert.Equal((0.5f, 2f), seen);
+            sender.SendEvent("FINISHED");
+            Assert.Equal(1f, cover.time.Value);
+        }
+        Assert.Single(Mod.Log, l => l.Contains("[WARNING] [CameraZoom] player 'State 3' doesn't look as expected; leaving zooms vanilla"));
+        Assert.False(Mod.Logged("[CameraZoom] Dining zoom"));
+    }
 }

@@ -38,4 +38,20 @@ public class ClickUnlockTests
         Mod.Run(0.15f);
         Assert.Equal("State 7", player.ActiveStateName);
     }
+
+    [Fact]
+    public void NoDraftUiWarnsAndLeavesTheLockVanilla()
+    {
+        Mod.Scene();
+        var player = World.Fsm("__SYSTEM/FPS Home/FPSController - Prince").Fsm;
+        player.Owner.State("UNFROZEN 2", World.Wait(0.99f)).On("FINISHED", "State 7");
+        player.Owner.State("State 7");
+
+        player.SetState("UNFROZEN 2");
+        Mod.Run(0.9f);
+        Assert.Equal("UNFROZEN 2", player.ActiveStateName);
+        Assert.True(Mod.Logged("[WARNING] [ClickUnlock] '__SYSTEM/THE DRAFT/anchor/DRAFT UI' not found; click locks stay vanilla until it is"));
+        Mod.Run(0.15f);
+        Assert.Equal("State 7", player.ActiveStateName);
+    }
 }

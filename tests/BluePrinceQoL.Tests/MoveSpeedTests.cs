@@ -31,4 +31,19 @@ public class MoveSpeedTests
             Assert.Equal(12f, c.m_RunSpeed, 3);
         }
     }
+
+    [Fact]
+    public void MultipliersOutsideTheSliderRangeAreClamped()
+    {
+        Mod.Scene();
+        using var w = Mod.With("MoveSpeed_WalkMultiplier", 0.1f);
+        using var r = Mod.With("MoveSpeed_RunMultiplier", 10f);
+        var c = World.Go("__SYSTEM/FPS Home/FPSController - Prince").AddComponent<FirstPersonController>();
+        c.m_WalkSpeed = 5f;
+        c.m_RunSpeed = 10f;
+
+        Mod.Frame();
+        Assert.Equal(2.5f, c.m_WalkSpeed, 3);   // x0.5
+        Assert.Equal(30f, c.m_RunSpeed, 3);     // x3
+    }
 }

@@ -52,4 +52,30 @@ public class StairsWarpTests
         Mod.Frame();
         Assert.Equal(2f, fadeIn.time.Value);                                     // up state left: restored
     }
+
+    [Fact]
+    public void TriggerOfAnotherShapeIsLeftVanilla()
+    {
+        Mod.Scene();
+        var move = new DotweenMoveTransformTo { gameObject = World.Target(World.Go("Player")), to = new Vector3(0f, 10f, 0f), duration = 2f, setDelay = 0f };
+        var fadeOut = new CameraFadeOut { time = 1f, realTime = true };
+        LeftVanilla("STAIRS SKIP 1", fadeOut, move);                      // a fade-out on real time
+        Assert.Equal((1f, 2f), (fadeOut.time.Value, DOTween.StartedDurations[^1]));
+        LeftVanilla("STAIRS SKIP 2", new CameraFadeOut { time = 1f });    // a trigger that moves nothing
+    }
+
+    // A trigger of the shape above whose down state holds `down` beside its QuickFreeze and 3 s wait: warned of, left vanilla.
+    static void LeftVanilla(string name, params FsmStateAction[] down)
+    {
+        var fsm = World.Fsm(name);
+        var fadeIn = new CameraFadeIn { time = 2f, finishEvent = FsmEvent.Finished };
+        fsm.State("Idle");
+        fsm.State("Fade Out", [new SendEvent { sendEvent = FsmEvent.GetFsmEvent("QuickFreeze") }, World.Wait(3f), .. down]).On("FINISHED", "Fade 1");
+        fsm.State("Fade 1", new SendEvent { sendEvent = FsmEvent.GetFsmEvent("QuickUnfreeze") }, fadeIn).On("FINISHED", "Idle");
+
+        fsm.SetState("Fade Out");
+        Assert.True(Mod.Logged($"[WARNING] [StairsWarp] '{name}' doesn't match the analysed stairs skip; left vanilla"));
+        Assert.InRange(Mod.RunUntil(() => fsm.Fsm.ActiveStateName == "Fade 1"), 2.99f, 3.05f);   // black for the full 3 s
+        Assert.Equal(2f, fadeIn.time.Value);
+    }
 }
