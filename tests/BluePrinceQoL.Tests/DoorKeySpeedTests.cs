@@ -59,4 +59,13 @@ public class DoorKeySpeedTests
         Mod.Run(0.3f);
         Assert.Equal("State 4", door.Fsm.ActiveStateName);   // vanilla 1 s
     }
+
+    // Mod starts with a settings file whose UseKey is "Nope": warned, and Return (the test above) presses USE.
+    [Fact]
+    public void UnknownUseKeyInTheSettingsFileWarnsAndReturnIsUsed()
+    {
+        Mod.Scene();
+        Assert.Equal("Nope", Mod.Pref<string>("DoorKeySpeed_UseKey").Value);
+        Assert.Contains(Mod.StartLog, l => l.Contains("[WARNING] [DoorKeySpeed] unknown key 'Nope', using Return"));
+    }
 }

@@ -21,7 +21,9 @@ internal static class Mod
         get
         {
             if (_mod != null) return _mod;
-            if (File.Exists(MelonPreferences.FilePath)) File.Delete(MelonPreferences.FilePath);
+            // The settings file as a user may leave it: one key name mistyped (DoorKeySpeedTests).
+            Directory.CreateDirectory(Path.GetDirectoryName(MelonPreferences.FilePath)!);
+            File.WriteAllText(MelonPreferences.FilePath, "[BluePrinceQoL]\nDoorKeySpeed_UseKey = \"Nope\"\n");
             MelonLogger.Written += Log.Add;
             _mod = MelonHost.Load(typeof(Core).Assembly);
             MelonHost.LoadScene(_mod, "Main Menu");
