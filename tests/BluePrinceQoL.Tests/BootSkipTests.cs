@@ -27,4 +27,20 @@ public class BootSkipTests
         Assert.True(other.Enabled);
         Assert.True(Mod.Logged("[BootSkip] shortened 5 logo timings, logos hidden (1)"));
     }
+
+    [Fact]
+    public void NoMenuSystemFsmWarnsAndLeavesTheLogos()
+    {
+        Mod.Scene("Main Menu");
+        var menu = World.Fsm("Menu System", "Menu Music");   // the object is there, its "FSM" is not
+        var logo = new ActivateGameObject { gameObject = World.Target(World.Go("Dogubomb")), activate = true };
+        var wait = World.Wait(3f);
+        menu.State("Logo Slates", logo, wait);
+
+        Mod.Instance.OnSceneWasInitialized(0, "Main Menu");
+
+        Assert.True(Mod.Logged("[BootSkip] 'Menu System' FSM not found; logos unchanged"));
+        Assert.Equal(3f, wait.time.Value);
+        Assert.True(logo.Enabled);
+    }
 }

@@ -76,4 +76,14 @@ public class PickupSkipTests
         Mod.Run(1f);
         Assert.Equal("Wait Click", card.ActiveStateName);
     }
+
+    [Fact]
+    public void F9WithoutPlayerFsmWarns()
+    {
+        Mod.Scene();
+        World.Fsm("__SYSTEM/FPS Home/FPSController - Prince", "Camera");   // the player, without its "FSM"
+
+        Mod.Press(KeyCode.F9);
+        Assert.True(Mod.Logged("[PickupSkip] unfreeze: '__SYSTEM/FPS Home/FPSController - Prince' FSM not found"));
+    }
 }

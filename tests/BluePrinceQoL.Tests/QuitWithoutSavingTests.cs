@@ -1,6 +1,4 @@
-using BluePrinceQoL.Util;
 using Il2CppBluePrince.Inputs;
-using Il2CppHutongGames.PlayMaker;
 using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -19,9 +17,7 @@ public class QuitWithoutSavingTests
         const string pause = "UI OVERLAY CAM/PAUSE";
         var saveQuit = With<ControllerSelectable>($"{pause}/SYSTEM MENU/SETTINGS/SAVE & QUIT");
         saveQuit.gameObject.AddComponent<TextMeshPro>().text = "SAVE & QUIT";
-        var save = saveQuit.gameObject.Fsm();
-        save.State("Idle");
-        save.State("Save Game");
+        saveQuit.TargetFSM = saveQuit.gameObject.Fsm();   // the save
         World.Go($"{pause}/SYSTEM MENU/SETTINGS/OPTIONS");
         var menuSelector = With<ControllerSelector>($"{pause}/SYSTEM MENU");
         menuSelector.Selectables = new[] { saveQuit };
@@ -33,36 +29,30 @@ public class QuitWithoutSavingTests
         }
         With<ControllerSelector>($"{pause}/CALL IT A DAY TEXT/Options");
         World.Go("UI OVERLAY CAM/LOADING").SetActive(false);
-        var entered = new List<string>();
-        Action<FsmState> hook = s => entered.Add(s.Name);
-        FsmHooks.BeforeEnter += hook;
-        try
-        {
-            Mod.Run(1.1f);
-            Assert.True(Mod.Logged("QUIT WITHOUT SAVING added to the pause menu"));
-            var settings = GameObject.Find($"{pause}/SYSTEM MENU/SETTINGS")!.transform;
-            var row = settings.Find("QUIT WITHOUT SAVING")!;
-            Assert.Equal(1, row.GetSiblingIndex());
-            Assert.Equal(row.GetComponent<ControllerSelectable>(), menuSelector.Selectables[1]);
-            var dialog = GameObject.Find(pause)!.transform.Find("QUIT WITHOUT SAVING TEXT")!;
-            var no = dialog.Find("Options/NO").GetComponent<ControllerSelectable>();
-            var yes = dialog.Find("Options/YES").GetComponent<ControllerSelectable>();
 
-            row.GetComponent<ControllerSelectable>().OnUse.Invoke();
-            Assert.True(dialog.gameObject.activeSelf);
-            no.OnUse.Invoke();
-            Assert.False(dialog.gameObject.activeSelf);
-            Assert.True(settings.parent.gameObject.activeSelf);
+        Mod.Run(1.1f);
+        Assert.True(Mod.Logged("QUIT WITHOUT SAVING added to the pause menu"));
+        var settings = GameObject.Find($"{pause}/SYSTEM MENU/SETTINGS")!.transform;
+        var row = settings.Find("QUIT WITHOUT SAVING")!;
+        Assert.Equal(1, row.GetSiblingIndex());
+        Assert.Equal(row.GetComponent<ControllerSelectable>(), menuSelector.Selectables[1]);
+        Assert.Null(row.GetComponent<ControllerSelectable>().TargetFSM);   // using the row doesn't save
+        var dialog = GameObject.Find(pause)!.transform.Find("QUIT WITHOUT SAVING TEXT")!;
+        var no = dialog.Find("Options/NO").GetComponent<ControllerSelectable>();
+        var yes = dialog.Find("Options/YES").GetComponent<ControllerSelectable>();
 
-            row.GetComponent<ControllerSelectable>().OnUse.Invoke();
-            yes.OnUse.Invoke();
-            Mod.Frame();
-            Assert.NotEmpty(GUI.DrawnTextures);
-            Mod.Run(1.1f);
-            Assert.Equal("Main Menu", SceneManager.GetActiveScene().name);
-            Assert.Equal(1f, AudioListener.volume);
-        }
-        finally { FsmHooks.BeforeEnter -= hook; }
-        Assert.DoesNotContain("Save Game", entered);
+        row.GetComponent<ControllerSelectable>().OnUse.Invoke();
+        Assert.True(dialog.gameObject.activeSelf);
+        no.OnUse.Invoke();
+        Assert.False(dialog.gameObject.activeSelf);
+        Assert.True(settings.parent.gameObject.activeSelf);
+
+        row.GetComponent<ControllerSelectable>().OnUse.Invoke();
+        yes.OnUse.Invoke();
+        Mod.Frame();
+        Assert.NotEmpty(GUI.DrawnTextures);
+        Mod.Run(1.1f);
+        Assert.Equal("Main Menu", SceneManager.GetActiveScene().name);
+        Assert.Equal(1f, AudioListener.volume);
     }
 }
