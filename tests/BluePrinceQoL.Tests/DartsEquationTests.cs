@@ -39,4 +39,24 @@ public class DartsEquationTests
             GameObject.Find("BluePrinceQoL DartsEquation/Panel/Text").GetComponent<TextMeshProUGUI>().text);
         Assert.Equal((new Color(1f, 0.7f, 0.7f), default(Color)), (Ramp(numbers[0]), Ramp(numbers[1])));
     }
+
+    [Fact]
+    public void MalformedStageIsWarnedAndHidesThePanel()
+    {
+        Mod.Scene();
+        using var on = Mod.With("DartsEquation_Enabled", true);
+        _ = new TMP_FontAsset { name = "TypeNeat SDF" };
+        var board = World.Go("Dartboard System/Dartboard New").AddComponent<DartsStageManager>();
+        board.CurrentStage = new DartsStage { RawString = "00AS,20AA" };
+        var collider = World.Fsm("Dartboard System/Darts - First Collider");
+        collider.State("Camera Move 2");
+        collider.Fsm.SetState("Camera Move 2");
+        Mod.RunUntil(() => GameObject.Find("BluePrinceQoL DartsEquation") != null);
+        var panel = GameObject.Find("BluePrinceQoL DartsEquation");
+
+        board.CurrentStage = new DartsStage { RawString = "00AS,20AA,9B" };
+        Mod.Frame();
+        Assert.True(Mod.Logged("[WARNING] [DartsEquation] can't read dart puzzle '00AS,20AA,9B': sector '9B'"));
+        Assert.False(panel.activeSelf);
+    }
 }

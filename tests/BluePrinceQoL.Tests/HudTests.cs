@@ -65,4 +65,27 @@ public class HudTests
         Input.EndFrame();
         Assert.True(Mod.Pref<bool>("Hud_Visible").Value);
     }
+
+    [Fact]
+    public void WithoutRoomTextFallsBackToImguiWithOneWarning()
+    {
+        Mod.Scene();
+        using var visible = Mod.With("Hud_Visible", true);
+        GlobalManager();
+        UnityEngine.Object.Destroy(World.Go("__SYSTEM/HUD/Room Text"));
+
+        // Its own Hud, stepped without Core: Core's would give up on the game font for good.
+        var hud = new HudFeature();
+        hud.Init();
+        for (var i = 0; i < 40; i++)
+        {
+            Time.Step(1f);
+            hud.OnUpdate();
+        }
+        Assert.Single(Mod.Log, l => l.Contains("[WARNING] [Hud] font 'Room Text' not found; using the plain fallback text"));
+        Assert.Null(GameObject.Find("BluePrinceQoL HUD"));
+        GUI.BeginFrame();
+        hud.OnGUI();
+        Assert.Equal(9, GUI.Drawn.Count(t => t == "Day 10  ·  Mon Nov 16  ·  1:30 PM")); // 8 outline copies and the text
+    }
 }

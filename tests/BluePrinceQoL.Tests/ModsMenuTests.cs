@@ -1,3 +1,4 @@
+using BluePrinceQoL.Features;
 using Il2CppBluePrince.Inputs;
 using Il2CppBluePrince.UI;
 using Il2CppTMPro;
@@ -91,5 +92,43 @@ public class ModsMenuTests
             hud.Value = hudWas;
             run.Value = runWas;
         }
+    }
+
+    [Fact]
+    public void SlidersStayInRangeAndNoAccessibilityScreenWarnsOnce()
+    {
+        // Past the maximum, in the preferences or from the slider: clamped.
+        Mod.Scene();
+        using (Mod.With("CameraZoom_Speed", 25f))
+        {
+            PauseMenu();
+            Mod.Run(1.1f);
+            var slider = Find("MODS SUBMENU/ACCESSIBILITY SUBMENUS/MODS ANIMATIONS/QoL Camera zoom").GetComponent<UISlider>();
+            Assert.Equal(10f, slider.Value);
+            slider.OnValueChanged.Invoke(14f);
+            Assert.Equal(10f, Mod.Pref<float>("CameraZoom_Speed").Value);
+        }
+
+        // No Accessibility screen: every try of two scenes fails, with one warning, and Settings is left as it was.
+        // Its own ModsMenu, stepped without Core: Core's warns once a game, and other tests' scenes may have used that.
+        Mod.Scene();
+        PauseMenu();
+        UnityEngine.Object.Destroy(World.Go(Access));
+        var menu = new ModsMenuFeature();
+        menu.Init();
+        for (var scene = 0; scene < 2; scene++)
+        {
+            menu.OnSceneLoaded("Mount Holly Estate");
+            for (var i = 0; i < 4; i++)
+            {
+                Time.Step(4f);
+                menu.OnUpdate();
+            }
+        }
+        Assert.Single(Mod.Log, l => l.Contains("[WARNING] [ModsMenu] the pause menu's Settings list or Accessibility screen wasn't found."));
+        var layout = Find("SETTINGS/Vertical layout");
+        Assert.Equal(["VOLUME", "BACK"], Enumerable.Range(0, layout.childCount).Select(i => layout.GetChild(i).name));
+        Assert.Equal([layout.Find("BACK").GetComponent<ControllerSelectable>()], Find("SETTINGS").GetComponent<ControllerSelector>().Selectables);
+        Assert.Null(Find("MODS SUBMENU"));
     }
 }

@@ -1,3 +1,4 @@
+using BluePrinceQoL.Features;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -44,4 +45,33 @@ public class MusicVolumeTests
     }
 
     private static float Db(AudioMixer mixer) => mixer.GetFloat("Music", out var db) ? db : float.NaN;
+
+    [Fact]
+    public void MixerWithoutMusicGroupAndUnknownMuteKeyAreWarned()
+    {
+        // No Music group: warned once, the cutscene track stays where it is.
+        Mod.Scene();
+        using var cutscenes = Mod.With("MusicVolume_IncludeCutscenes", true);
+        var mixer = new AudioMixer { name = "Master Mixer" };
+        var master = new AudioMixerGroup { name = "Master", audioMixer = mixer };
+        mixer.Groups = [master];
+        mixer.SetFloat("Music", 0f);
+        var video = World.Go("Audio for Cam").AddComponent<AudioSource>();
+        video.outputAudioMixerGroup = master;
+        Mod.Run(2.1f);
+        Assert.Single(Mod.Log, l => l.Contains("[WARNING] [MusicVolume] mixer 'Master Mixer' has no 'Music' group; cutscene videos are left on their own group"));
+        Assert.Same(master, video.outputAudioMixerGroup);
+        Assert.False(Mod.Logged("[ERROR] [MusicVolume]"));
+
+        // A mute key that isn't one: warned, F11 instead.
+        using var key = Mod.With("MusicVolume_MuteKey", "Ctrl+Nope");
+        using var muted = Mod.With("MusicVolume_Muted", false);
+        var music = new MusicVolumeFeature();
+        music.Init();
+        Assert.True(Mod.Logged("[WARNING] [MusicVolume] can't parse hotkey 'Ctrl+Nope', using the default"));
+        Input.Press(KeyCode.F11);
+        music.OnUpdate();
+        Input.EndFrame();
+        Assert.True(Mod.Pref<bool>("MusicVolume_Muted").Value);
+    }
 }

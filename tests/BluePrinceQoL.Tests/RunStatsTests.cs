@@ -40,4 +40,23 @@ public class RunStatsTests
         Assert.Equal("Rooms 12/45  ·  Rank 4  ·  B3 G2 P1 O4 Y1 R0 K1  ·  Dead ends 1  ·  Digs 2  ·  Items 3  ·  Doors 2 (1 locked)  ·  <color=#FF4A3D>Steps 8!</color>",
             GameObject.Find("BluePrinceQoL RunStats/Text").GetComponent<TextMeshProUGUI>().text);
     }
+
+    [Fact]
+    public void MissingCountersAreNamedInOneWarningAndLeftOut()
+    {
+        Mod.Scene();
+        using var visible = Mod.With("RunStats_Visible", true);
+        var gm = World.Fsm("Global Manager");
+        gm.Var("RoomsInHouse", new FsmInt { Value = 12 });
+        gm.Var("Deadend Count", new FsmInt { Value = 1 });
+        World.Go("__SYSTEM/HUD/Room Text").AddComponent<TextMeshProUGUI>().font = new TMP_FontAsset { name = "Room Font" };
+
+        // Without the clock object it looks again every second; the line comes once it is there.
+        Mod.Run(3f);
+        World.Go("SYNKA PROJECT");
+        Mod.RunUntil(() => GameObject.Find("BluePrinceQoL RunStats/Text") != null);
+        Assert.Equal("Rooms 12/45  ·  Dead ends 1", GameObject.Find("BluePrinceQoL RunStats/Text").GetComponent<TextMeshProUGUI>().text);
+        Assert.EndsWith("[WARNING] [RunStats] not found (those stats are left out): SYNKA PROJECT, colour counts, Blackprints Today, Dig count, Items Found, Rank Reached, STEPS, doorlist",
+            Assert.Single(Mod.Log, l => l.Contains("[RunStats] not found")));
+    }
 }

@@ -56,4 +56,25 @@ public class TerminalTests
         Mod.Press(KeyCode.Escape);
         Assert.Equal("Goodbye", cursor.ActiveStateName);
     }
+
+    [Fact]
+    public void MissingComputerSystemIsWarnedOnceAndNegativeMaxPauseKeepsTheFloor()
+    {
+        Mod.Scene();
+        World.Go("UI OVERLAY CAM");
+        Mod.Run(12f);
+        Assert.Single(Mod.Log, l => l.Contains("[WARNING] [Terminal] 'UI OVERLAY CAM/Computer System' not found; terminal tweaks inactive"));
+
+        // A pause with nothing else in its state is capped at MaxPause, but never below the floor.
+        Mod.Scene();
+        using var max = Mod.With("Terminal_MaxPause", -1f);
+        var wait = World.Wait(3f);
+        var fsm = World.Fsm("UI OVERLAY CAM/Computer System/Login/Text");
+        fsm.State("Idle");
+        fsm.State("Accepted", wait).On("FINISHED", "Menu");
+        fsm.State("Menu");
+        Mod.Frame();
+        fsm.Fsm.SetState("Accepted");
+        Assert.Equal(0.0001f, wait.time.Value);
+    }
 }
