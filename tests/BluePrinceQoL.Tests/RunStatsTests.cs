@@ -46,4 +46,23 @@ public class RunStatsTests
         Assert.Equal((0.1f, 0f), (text.rectTransform.anchorMin.x, text.rectTransform.pivot.x));
         Assert.False(Mod.Logged("[ERROR]"));
     }
+
+    [Fact]
+    public void MissingCountersAreNamedInOneWarningAndLeftOut()
+    {
+        Mod.Scene();
+        using var visible = Mod.With("RunStats_Visible", true);
+        var gm = World.Fsm("Global Manager");
+        gm.Var("RoomsInHouse", new FsmInt { Value = 12 });
+        gm.Var("Deadend Count", new FsmInt { Value = 1 });
+        World.Go("__SYSTEM/HUD/Room Text").AddComponent<TextMeshProUGUI>().font = new TMP_FontAsset { name = "Room Font" };
+
+        // Without the clock object it looks again every second; the line comes once it is there.
+        Mod.Run(3f);
+        World.Go("SYNKA PROJECT");
+        Mod.RunUntil(() => GameObject.Find("BluePrinceQoL RunStats/Text") != null);
+        Assert.Equal("Rooms 12/45  ·  Dead ends 1", GameObject.Find("BluePrinceQoL RunStats/Text").GetComponent<TextMeshProUGUI>().text);
+        Assert.EndsWith("[WARNING] [RunStats] not found (those stats are left out): SYNKA PROJECT, colour counts, Blackprints Today, Dig count, Items Found, Rank Reached, STEPS, doorlist",
+            Assert.Single(Mod.Log, l => l.Contains("[RunStats] not found")));
+    }
 }
