@@ -14,14 +14,23 @@ public class DartsEquationTests
         return b.GetColor("_RampColor2");
     }
 
+    // The dart board at stage `raw`, its font loaded and the camera moved to it.
+    private static DartsStageManager Board(string raw)
+    {
+        _ = new TMP_FontAsset { name = "TypeNeat SDF" };
+        var board = World.Go("Dartboard System/Dartboard New").AddComponent<DartsStageManager>();
+        board.CurrentStage = new DartsStage { RawString = raw };
+        var collider = World.Fsm("Dartboard System/Darts - First Collider");
+        collider.State("Camera Move 2");
+        collider.Fsm.SetState("Camera Move 2");
+        return board;
+    }
+
     [Fact]
     public void ShowsTheStageEquationAndTintsOddNumbers()
     {
         Mod.Scene();
         using var on = Mod.With("DartsEquation_Enabled", true);
-        _ = new TMP_FontAsset { name = "TypeNeat SDF" };
-        var board = World.Go("Dartboard System/Dartboard New").AddComponent<DartsStageManager>();
-        board.CurrentStage = new DartsStage { RawString = "00AS,20AA,5AS,3BM,5EW,9BD,9EX" };
         var numbers = new[] { "5", "20" }.Select(n =>
         {
             var r = World.Go($"Dartboard System/{n} holder/{n}").AddComponent<Renderer>();
@@ -29,9 +38,7 @@ public class DartsEquationTests
             r.sharedMaterial.SetColor("_RampColor2", Color.white);
             return r;
         }).ToArray();
-        var collider = World.Fsm("Dartboard System/Darts - First Collider");
-        collider.State("Camera Move 2");
-        collider.Fsm.SetState("Camera Move 2");
+        Board("00AS,20AA,5AS,3BM,5EW,9BD,9EX");
 
         Mod.RunUntil(() => GameObject.Find("BluePrinceQoL DartsEquation") != null);
         Mod.Frame();
@@ -47,12 +54,7 @@ public class DartsEquationTests
     {
         Mod.Scene();
         using var on = Mod.With("DartsEquation_Enabled", true);
-        _ = new TMP_FontAsset { name = "TypeNeat SDF" };
-        var board = World.Go("Dartboard System/Dartboard New").AddComponent<DartsStageManager>();
-        board.CurrentStage = new DartsStage { RawString = "00AS,20AA" };
-        var collider = World.Fsm("Dartboard System/Darts - First Collider");
-        collider.State("Camera Move 2");
-        collider.Fsm.SetState("Camera Move 2");
+        var board = Board("00AS,20AA");
         Mod.RunUntil(() => GameObject.Find("BluePrinceQoL DartsEquation") != null);
         var panel = GameObject.Find("BluePrinceQoL DartsEquation");
 

@@ -1,3 +1,4 @@
+using Il2Cpp;
 using Il2CppHutongGames.PlayMaker;
 using Il2CppHutongGames.PlayMaker.Actions;
 using Xunit;
@@ -6,6 +7,19 @@ namespace BluePrinceQoL.Tests;
 
 public class DigSpeedTests
 {
+    // A dirt pile dug with the shovel: fade out 1 s, hold 2 s, then land and fade in 1 s.
+    private static (PlayMakerFSM, CameraFadeOut, Wait, CameraFadeIn) Pile(string name)
+    {
+        var pile = World.Fsm(name);
+        var fadeOut = new CameraFadeOut { time = 1f };
+        var hold = World.Wait(2f);
+        var fadeIn = new CameraFadeIn { time = 1f };
+        pile.State("Dig", new SetFsmBool { variableName = "Detector Shovel", setValue = true }, fadeOut, hold)
+            .On("FINISHED", "Land");
+        pile.State("Land", new SendEvent { sendEvent = FsmEvent.GetFsmEvent("Go") }, fadeIn);
+        return (pile, fadeOut, hold, fadeIn);
+    }
+
     [Fact]
     public void PileDigAndFadeBackShortenedOnlyWhileDigEngineIdle()
     {
@@ -14,13 +28,7 @@ public class DigSpeedTests
         engine.State("Idle").On("dig", "Reward");
         engine.State("Reward").On("FINISHED", "Idle");
         engine.SetState("Idle");
-        var pile = World.Fsm("DIRT PILE (2)");
-        var fadeOut = new CameraFadeOut { time = 1f };
-        var hold = World.Wait(2f);
-        var fadeIn = new CameraFadeIn { time = 1f };
-        pile.State("Dig", new SetFsmBool { variableName = "Detector Shovel", setValue = true }, fadeOut, hold)
-            .On("FINISHED", "Land");
-        pile.State("Land", new SendEvent { sendEvent = FsmEvent.GetFsmEvent("Go") }, fadeIn);
+        var (pile, fadeOut, hold, fadeIn) = Pile("DIRT PILE (2)");
 
         pile.SetState("Dig");
         Assert.Equal((0.25f, 0.5f), (fadeOut.time.Value, hold.time.Value));
@@ -41,13 +49,7 @@ public class DigSpeedTests
     public void NoDigEngineLeavesTheDigVanillaWithAWarning()
     {
         Mod.Scene();
-        var pile = World.Fsm("DIRT PILE (1)");
-        var fadeOut = new CameraFadeOut { time = 1f };
-        var hold = World.Wait(2f);
-        var fadeIn = new CameraFadeIn { time = 1f };
-        pile.State("Dig", new SetFsmBool { variableName = "Detector Shovel", setValue = true }, fadeOut, hold)
-            .On("FINISHED", "Land");
-        pile.State("Land", new SendEvent { sendEvent = FsmEvent.GetFsmEvent("Go") }, fadeIn);
+        var (pile, fadeOut, hold, fadeIn) = Pile("DIRT PILE (1)");
 
         pile.SetState("Dig");
         Assert.Equal((1f, 2f), (fadeOut.time.Value, hold.time.Value));

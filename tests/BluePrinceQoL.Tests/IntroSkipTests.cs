@@ -18,10 +18,9 @@ public class IntroSkipTests
         return fsm;
     }
 
-    [Fact]
-    public void DayGlideIsSkippedTweensCompletedAndDurationsRestored()
+    // DAY: "Cameras On" waits 6 s and fades the camera in over 2 s, then goes on to "Done".
+    static (GameObject, Fsm, Wait, CameraFadeIn) Day()
     {
-        Mod.Scene();
         var day = new GameObject("DAY");
         var dayFsm = day.AddComponent<PlayMakerFSM>().Fsm;
         var wait = new Wait { time = 6f, finishEvent = FsmEvent.Finished };
@@ -32,6 +31,14 @@ public class IntroSkipTests
                 Transitions = new[] { new FsmTransition { FsmEvent = FsmEvent.Finished, ToState = "Done" } } },
             new FsmState(dayFsm) { Name = "Done" },
         };
+        return (day, dayFsm, wait, fadeIn);
+    }
+
+    [Fact]
+    public void DayGlideIsSkippedTweensCompletedAndDurationsRestored()
+    {
+        Mod.Scene();
+        var (day, dayFsm, wait, fadeIn) = Day();
         var cam = Child(day, "Cam Intro 1", "Glide");
         var move = new DotweenMoveTransformTo { gameObject = new FsmOwnerDefault(), to = new Vector3(1f, 2f, 3f), duration = 5f, setDelay = 1f };
         cam.States[0].Actions = new FsmStateAction[] { move };
@@ -58,16 +65,7 @@ public class IntroSkipTests
     public void CamIntroWithoutMoveTweenLeavesTheDayGlideAloneWithOneWarning()
     {
         Mod.Scene();
-        var day = new GameObject("DAY");
-        var dayFsm = day.AddComponent<PlayMakerFSM>().Fsm;
-        var wait = new Wait { time = 6f, finishEvent = FsmEvent.Finished };
-        var fadeIn = new CameraFadeIn { time = 2f };
-        dayFsm.States = new[]
-        {
-            new FsmState(dayFsm) { Name = "Cameras On", Actions = new FsmStateAction[] { wait, fadeIn },
-                Transitions = new[] { new FsmTransition { FsmEvent = FsmEvent.Finished, ToState = "Done" } } },
-            new FsmState(dayFsm) { Name = "Done" },
-        };
+        var (day, dayFsm, wait, fadeIn) = Day();
         var cam = Child(day, "Cam Intro 1", "Glide");
         cam.States[0].Actions = new FsmStateAction[] { new DotweenRotateTransformTo { gameObject = new FsmOwnerDefault(), to = Vector3.zero, duration = 5f } };
 

@@ -5,15 +5,22 @@ namespace BluePrinceQoL.Tests;
 
 public class MoveSpeedTests
 {
+    // The player's controller at walk 5, run 10.
+    private static FirstPersonController Prince()
+    {
+        var c = World.Go("__SYSTEM/FPS Home/FPSController - Prince").AddComponent<FirstPersonController>();
+        c.m_WalkSpeed = 5f;
+        c.m_RunSpeed = 10f;
+        return c;
+    }
+
     [Fact]
     public void SpeedsScaledFromVanillaAndRestored()
     {
         Mod.Scene();
         using var w = Mod.With("MoveSpeed_WalkMultiplier", 1.2f);
         using var r = Mod.With("MoveSpeed_RunMultiplier", 1.5f);
-        var c = World.Go("__SYSTEM/FPS Home/FPSController - Prince").AddComponent<FirstPersonController>();
-        c.m_WalkSpeed = 5f;
-        c.m_RunSpeed = 10f;
+        var c = Prince();
 
         Mod.Run(0.1f);   // each frame, without compounding
         Assert.Equal(6f, c.m_WalkSpeed, 3);
@@ -38,9 +45,7 @@ public class MoveSpeedTests
         Mod.Scene();
         using var w = Mod.With("MoveSpeed_WalkMultiplier", 0.1f);
         using var r = Mod.With("MoveSpeed_RunMultiplier", 10f);
-        var c = World.Go("__SYSTEM/FPS Home/FPSController - Prince").AddComponent<FirstPersonController>();
-        c.m_WalkSpeed = 5f;
-        c.m_RunSpeed = 10f;
+        var c = Prince();
 
         Mod.Frame();
         Assert.Equal(2.5f, c.m_WalkSpeed, 3);   // x0.5
