@@ -30,8 +30,8 @@ public class TerminalTests
         {
             var s = cursor.State(opts[i], Key(KeyCode.Return, "sel"), Key(KeyCode.DownArrow, "down"),
                 Key(KeyCode.UpArrow, "up")).On("sel", ends[i]);
-            if (i < 2) s.On("down", opts[i + 1]);
-            if (i > 0) s.On("up", opts[i - 1]);
+            // Cyclic: Up on the first option wraps to the last, Down on the last to the first.
+            s.On("down", opts[(i + 1) % 3]).On("up", opts[(i + 2) % 3]);
         }
         foreach (var e in ends) cursor.State(e);
         // A second, 2-option chain: the screen has no labels of its count.

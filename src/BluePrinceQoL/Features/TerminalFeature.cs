@@ -361,7 +361,8 @@ public partial class TerminalFeature : Feature {
             string s1 = start; HashSet<string> seen1 = new() { s1 };
             while (true) {
                 string p = Step(m, s1, KeyCode.UpArrow, KeyCode.W);
-                if (p == null || !seen1.Add(p)) break;
+                if (p == null) break;
+                if (!seen1.Add(p)) { s1 = start; break; } // cyclic: Up wrapped around, the walk's start is the top
                 s1 = p;
             }
             List<string> chain = new() { s1 };

@@ -87,7 +87,7 @@ internal sealed class StateDurations
     private void Restore(nint ptr, Pending p)
     {
         _pending.Remove(ptr);
-        foreach (var (f, v) in p.Floats)
+        foreach (var (f, v) in Enumerable.Reverse(p.Floats)) // last change first: a float changed twice ends at its original
             try { f.Value = v; } catch { }
     }
 
