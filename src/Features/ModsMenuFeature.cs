@@ -1,18 +1,14 @@
-using System;
-using System.Collections.Generic;
 using Il2Cpp;
 using Il2CppBluePrince.Inputs;
 using Il2CppBluePrince.UI;
 using Il2CppHutongGames.PlayMaker;
 using Il2CppHutongGames.PlayMaker.Actions;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppSystem.Reflection;
 using Il2CppTMPro;
 using MelonLoader;
 using Il2CppUnityEvent = UnityEngine.Events.UnityEvent;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 namespace BluePrinceQoL.Features;
 

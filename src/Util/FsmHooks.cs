@@ -1,6 +1,5 @@
 using HarmonyLib;
 using Il2CppHutongGames.PlayMaker;
-using MelonLoader;
 using UnityEngine;
 
 namespace BluePrinceQoL.Util;
