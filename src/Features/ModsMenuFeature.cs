@@ -6,7 +6,7 @@ using Il2CppHutongGames.PlayMaker.Actions;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppTMPro;
 using MelonLoader;
-using Il2CppUnityEvent = UnityEngine.Events.UnityEvent;
+using UnityEvent = UnityEngine.Events.UnityEvent;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -62,9 +62,9 @@ public class ModsMenuFeature : Feature
     // The main menu entry's focused colour.
     private static readonly Color MainHover = new(0.764f, 0.764f, 0.764f, 1f);
 
-    private static Il2CppUnityEvent Event(Action action)
+    private static UnityEvent Event(Action action)
     {
-        Il2CppUnityEvent evt = new();
+        UnityEvent evt = new();
         evt.AddListener(action);
         return evt;
     }
