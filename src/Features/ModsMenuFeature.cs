@@ -552,9 +552,9 @@ public class ModsMenuFeature : Feature
 
         GameObject? mainMenu = Root("MAIN MENU");
         Transform? list = mainMenu != null ? mainMenu!.transform.Find("SETTINGS LAYOUT") : null;
-        Transform? row = list?.Find("Layout script");
-        Transform? volume = row?.Find("Volume Click");
-        Transform? back = row?.Find("Return Click");
+        Transform? layout = list?.Find("Layout script");
+        Transform? volume = layout?.Find("Volume Click");
+        Transform? back = layout?.Find("Return Click");
         GameObject? access = Root("ACCESSIBILITY SUBMENU");
 
         _mainCam = Root("Main Camera");
@@ -565,7 +565,7 @@ public class ModsMenuFeature : Feature
             return;
         }
         _try = BuildTries.Length;
-        if (row!.Find($"{EntryName} Click") != null) { return; } // already built
+        if (layout!.Find($"{EntryName} Click") != null) { return; } // already built
 
         _lines = mainMenu!.transform.Find("MAINMENU LAYOUT/Lines")?.gameObject;
         Transform? linesLine = mainMenu!.transform.Find("MAINMENU LAYOUT/Lines/Line");
@@ -578,7 +578,7 @@ public class ModsMenuFeature : Feature
         try
         {
             screen = BuildScreen(access!, null);
-            entry = BuildMainEntry(volume!.gameObject, back!.gameObject, row!, list!.gameObject);
+            entry = BuildMainEntry(volume!.gameObject, back!.gameObject, layout!, list!.gameObject);
             _screen = screen;
             _entry = entry;
             _settings = list!.gameObject;
@@ -643,7 +643,7 @@ public class ModsMenuFeature : Feature
     /// The main menu's row, cloned from its Volume row and placed above Return.
     /// It grows and changes colour on focus, with the menu's hover and click sounds.
     /// </summary>
-    private GameObject BuildMainEntry(GameObject volume, GameObject ret, Transform layout, GameObject settings)
+    private GameObject BuildMainEntry(GameObject volume, GameObject back, Transform layout, GameObject settings)
     {
         GameObject? entry = null;
         CloneInactive(volume, $"{EntryName} Click", go =>
@@ -682,18 +682,18 @@ public class ModsMenuFeature : Feature
 
             // In the layout and the selector chain, just before Return.
             go.transform.SetParent(layout, false);
-            go.transform.SetSiblingIndex(ret.transform.GetSiblingIndex());
+            go.transform.SetSiblingIndex(back.transform.GetSiblingIndex());
             go.SetActive(true);
 
             UIVerticalLayout? l = layout.GetComponent<UIVerticalLayout>();
             if (l != null)
             {
-                l.Gameobjects = InsertBefore(l.Gameobjects, go, ret);
+                l.Gameobjects = InsertBefore(l.Gameobjects, go, back);
                 l.RefreshLayout();
             }
 
             ControllerSelector? selector = settings.GetComponent<ControllerSelector>();
-            ControllerSelectable? backButton = ret.GetComponent<ControllerSelectable>();
+            ControllerSelectable? backButton = back.GetComponent<ControllerSelectable>();
             if (selector != null && backButton != null)
             {
                 selector!.Selectables = InsertBefore(selector!.Selectables, item, backButton);
@@ -772,11 +772,11 @@ public class ModsMenuFeature : Feature
             if (mb == null) { continue; }
 
             string type = mb.GetIl2CppType().Name;
-            bool ours = mb.TryCast<PlayMakerFSM>() != null
+            bool remove = mb.TryCast<PlayMakerFSM>() != null
                 || type.Contains("Localiz")
                 || type.Contains("Settings")        // writers, reads, volume callbacks
                 || type == "EnableGameobjectOnSelection";
-            if (!ours) { continue; }
+            if (!remove) { continue; }
 
             UnityEngine.Object.DestroyImmediate(mb);
         }
@@ -811,7 +811,7 @@ public class ModsMenuFeature : Feature
             root = go;
             Strip(go);
 
-            Transform page = Need(go.transform, "ACCESSIBILITY SETTINGS");
+            Transform pageList = Need(go.transform, "ACCESSIBILITY SETTINGS");
             Transform submenus = Need(go.transform, "ACCESSIBILITY SUBMENUS");
 
             // Motion Assist's page is the template for our pages; the other
@@ -829,7 +829,7 @@ public class ModsMenuFeature : Feature
             }
             Destroy(template);
 
-            BuildPageList(page);
+            BuildPageList(pageList);
 
             go.transform.SetParent(parent, false);
             go.transform.localPosition = access.transform.localPosition;
@@ -877,8 +877,8 @@ public class ModsMenuFeature : Feature
         p.DescriptionText.text = "";
 
         // The vanilla rows our toggles and sliders are cloned from.
-        Transform toggleOrigin = Need(page, "Toggle (Smooth_look)");
-        Transform cloneableSlider = Need(page, "Slider (Look_sensitivity)");
+        Transform toggleTemplate = Need(page, "Toggle (Smooth_look)");
+        Transform sliderTemplate = Need(page, "Slider (Look_sensitivity)");
 
         // The rows start at the Link_button row's height; that row and the other
         // vanilla ones go.
@@ -903,7 +903,7 @@ public class ModsMenuFeature : Feature
                     : !above.IsSlider && !option.IsSlider ? ToggleSpacing : MixedSpacing;
             }
             bool wantsSlider = option.IsSlider;
-            Transform widget = wantsSlider ? cloneableSlider : toggleOrigin;
+            Transform widget = wantsSlider ? sliderTemplate : toggleTemplate;
             Transform row = UnityEngine.Object.Instantiate(widget.gameObject, page).transform;
             row.name = "QoL " + option.Label;
             Vector3 lp = widget.localPosition;
@@ -951,8 +951,8 @@ public class ModsMenuFeature : Feature
         }
 
         // The vanilla rows the clones came from go too.
-        Destroy(toggleOrigin);
-        Destroy(cloneableSlider);
+        Destroy(toggleTemplate);
+        Destroy(sliderTemplate);
 
         p.Selector.Selectables = selectables;
     }
