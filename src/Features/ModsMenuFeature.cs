@@ -902,15 +902,14 @@ public class ModsMenuFeature : Feature
                 y -= above.IsSlider && option.IsSlider ? SliderSpacing
                     : !above.IsSlider && !option.IsSlider ? ToggleSpacing : MixedSpacing;
             }
-            bool wantsSlider = option.IsSlider;
-            Transform widget = wantsSlider ? sliderTemplate : toggleTemplate;
+            Transform widget = option.IsSlider ? sliderTemplate : toggleTemplate;
             Transform row = UnityEngine.Object.Instantiate(widget.gameObject, page).transform;
             row.name = "QoL " + option.Label;
             Vector3 lp = widget.localPosition;
             row.localPosition = new Vector3(lp.x, y, lp.z);
 
             Destroy(row.Find("Default text")); // the vanilla row's own reset label
-            Text(Need(row, wantsSlider
+            Text(Need(row, option.IsSlider
                 ? "Sens label new/Headline Text 1"
                 : "Toggle Label/Headline Text 1")).text = option.Label;
 
