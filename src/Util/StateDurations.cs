@@ -15,7 +15,7 @@ internal sealed class StateDurations
     }
 
     private readonly Dictionary<nint, Pending> _pending = new();
-    private readonly List<nint> _tmp = new();
+    private readonly List<nint> _toRestore = new();
     private Pending? _cur;
 
     public int Count => _pending.Count;
@@ -65,23 +65,23 @@ internal sealed class StateDurations
     public void Tick()
     {
         if (_pending.Count == 0) return;
-        _tmp.Clear();
+        _toRestore.Clear();
         foreach (var kv in _pending)
         {
             bool active;
             try { active = kv.Value.State.Active; }
             catch { active = false; }
-            if (!active) _tmp.Add(kv.Key);
+            if (!active) _toRestore.Add(kv.Key);
         }
-        foreach (var k in _tmp) Restore(k, _pending[k]);
+        foreach (var k in _toRestore) Restore(k, _pending[k]);
     }
 
     public void RestoreAll()
     {
         if (_pending.Count == 0) return;
-        _tmp.Clear();
-        _tmp.AddRange(_pending.Keys);
-        foreach (var k in _tmp) Restore(k, _pending[k]);
+        _toRestore.Clear();
+        _toRestore.AddRange(_pending.Keys);
+        foreach (var k in _toRestore) Restore(k, _pending[k]);
     }
 
     private void Restore(nint ptr, Pending p)
