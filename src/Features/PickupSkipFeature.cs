@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BluePrinceQoL.Util;
-using HarmonyLib;
 using Il2CppHutongGames.PlayMaker;
 using Il2CppHutongGames.PlayMaker.Actions;
 using MelonLoader;
@@ -258,7 +257,7 @@ namespace BluePrinceQoL.Features
             if (actions == null)
                 return Nothing;
 
-            var plan = (Plan)null;
+            Plan plan = null;
 
             bool item = info.ItemChain != null && info.ItemChain.Contains(state.Name);
             if (item || info.CardCat > 0)
@@ -331,7 +330,7 @@ namespace BluePrinceQoL.Features
             }
             // player-freeze delay, by the card's category where it can be read; held when no
             // card was detected.
-            var freeze = (List<FsmFloat>)null;
+            List<FsmFloat> freeze = null;
             int fcat = CatNone;
             foreach (var action in actions)
             {
