@@ -363,13 +363,13 @@ namespace BluePrinceQoL.Features
                         (PlanFor(ref plan, state).FreezeHold ??= new())
                             .Add(f);
                 }
-            if (info.CardCat == 0 && info.ItemChain == null)
+            if (info.CardCat == CatNone && info.ItemChain == null)
             {
                 if (fcat == CatExtra)
                     info.DigRoles ??= DigRoles(fsm);
                 if (info.DigRoles != null && info.DigRoles.TryGetValue(state.Name, out int r))
                 {
-                    if (r == 2)
+                    if (r == DigClickState)
                     {
                         PlanFor(ref plan, state).DigClick = true;
                     }
@@ -574,7 +574,7 @@ namespace BluePrinceQoL.Features
             _fsms[key] = info;
 
             info.CardCat = CardCategory(fsm.GameObject);
-            if (info.CardCat == 0)
+            if (info.CardCat == CatNone)
             {
                 info.ItemChain = ItemChain(fsm);
                 return info;
@@ -627,18 +627,18 @@ namespace BluePrinceQoL.Features
                 var wait = StateOn(fsm, s, "FINISHED");
                 if (!PollsClick(wait)) continue;
 
-                roles[s.Name] = 1;
-                roles[wait.Name] = 2;
+                roles[s.Name] = DigResult;
+                roles[wait.Name] = DigClickState;
                 var after = StateOn(fsm, wait, "click");
                 if (OnlyWaits(after))
-                    roles[after.Name] = 3;
+                    roles[after.Name] = DigGrantWait;
             }
             return roles;
         }
 
         private static int OpensCardCat(Fsm fsm, FsmState s)
         {
-            int cat = 0;
+            int cat = CatNone;
             foreach (var action in s.Actions)
             {
                 if (action?.TryCast<ActivateGameObject>() is not { } ag) continue;
