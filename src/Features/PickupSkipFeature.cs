@@ -121,7 +121,7 @@ namespace BluePrinceQoL.Features
         private readonly Dictionary<nint, Plan> _plans = new();
         private readonly Dictionary<nint, FsmInfo> _fsms = new();
         private readonly Dictionary<nint, Pending> _pending = new();
-        private readonly List<nint> _tmp = new();
+        private readonly List<nint> _restoreKeys = new();
 
         private readonly List<(FsmState, Fsm, int, float)> _clicks = new();
         private readonly List<(FsmState, Fsm, string, int)> _finishes = new();
@@ -183,8 +183,8 @@ namespace BluePrinceQoL.Features
             if (!_plans.TryGetValue(state.Pointer, out var plan))
                 return;
 
-            bool cat = plan.Click ? CatEnabled(plan.CardCat) : plan.DigClick && CatEnabled(CatExtra);
-            if (!cat) return;
+            bool click = plan.Click ? CatEnabled(plan.CardCat) : plan.DigClick && CatEnabled(CatExtra);
+            if (!click) return;
             _clicks.Add((state, state.Fsm, Time.frameCount, Time.unscaledTime + 10f));
         }
 
@@ -527,9 +527,9 @@ namespace BluePrinceQoL.Features
 
         private void RestoreAll()
         {
-            _tmp.Clear();
-            _tmp.AddRange(_pending.Keys);
-            foreach (var k in _tmp)
+            _restoreKeys.Clear();
+            _restoreKeys.AddRange(_pending.Keys);
+            foreach (var k in _restoreKeys)
                 Restore(k, _pending[k]);
         }
 
