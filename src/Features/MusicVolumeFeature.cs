@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Text;
 using BluePrinceQoL.Util;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.Audio;
-using UnityEngine.UI;
-using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace BluePrinceQoL.Features
@@ -68,8 +65,8 @@ namespace BluePrinceQoL.Features
         }
 
         // cutscene video routing between the Music and Master groups
-        private UnityEngine.Audio.AudioMixerGroup _musicGroup;
-        private UnityEngine.Audio.AudioMixerGroup _masterGroup;
+        private AudioMixerGroup _musicGroup;
+        private AudioMixerGroup _masterGroup;
         private bool _warnedGroups;
         private AudioSource _cutsceneSrc;
         private const string CutsceneSourcePath = "Audio for Cam";
