@@ -86,7 +86,7 @@ namespace BluePrinceQoL.Features
 
         // unrouted music sources being scaled, one baseline each
         private readonly List<Scaled> _scaled = new List<Scaled>();
-        private readonly HashSet<nint> _filteredSources = new HashSet<nint>();
+        private readonly HashSet<nint> _scaledSources = new HashSet<nint>();
         private float _nextScan;
 
         private sealed class Scaled
@@ -171,7 +171,7 @@ namespace BluePrinceQoL.Features
             _nextMixerSearch = 0f;
             _nextCutsceneSearch = 0f;
             _scaled.Clear();
-            _filteredSources.Clear();
+            _scaledSources.Clear();
             _musicRoots.Clear();
             _rows.Clear();
             _failedHosts.Clear();
@@ -394,7 +394,7 @@ namespace BluePrinceQoL.Features
 
         private void Attach(AudioSource src)
         {
-            if (!_filteredSources.Add(src.Pointer)) return;
+            if (!_scaledSources.Add(src.Pointer)) return;
             _scaled.Add(new Scaled { Src = src });
             if (_logged++ < 12)
                 Core.Log.Msg($"[{Name}] scaling volume of '{FsmHooks.PathOf(src.gameObject)}'");
@@ -429,7 +429,7 @@ namespace BluePrinceQoL.Features
                         { mixerIdx = i + 1; break; }
                 }
                 string mix = group == null ? "" : mixerIdx > 0 ? $" mixer#{mixerIdx}" : " mixer UNKNOWN";
-                bool scaled = _filteredSources.Contains(s.Pointer);
+                bool scaled = _scaledSources.Contains(s.Pointer);
                 Core.Log.Msg($"[{Name}]   '{FsmHooks.PathOf(s.gameObject)}' clip='{(s.clip != null ? s.clip.name : "-")}' " +
                              $"group={g}{mix} vol={s.volume:0.###}{(scaled ? " (scaled)" : "")}");
                 n++;
