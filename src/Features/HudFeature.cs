@@ -1,13 +1,10 @@
 using System;
 using System.Globalization;
-using System.IO;
-using System.Reflection;
 using System.Text;
 using Il2Cpp;
 using Il2CppBluePrince.UI;
 using MelonLoader;
 using Il2CppHutongGames.PlayMaker;
-using Il2CppInterop.Runtime;
 using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.UI;

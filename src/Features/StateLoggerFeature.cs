@@ -1,6 +1,5 @@
 // Diagnostic: logs every PlayMaker state the game enters (object path, FSM name, state name), optionally
 // filtered, plus a running count every 10 s.
-using BluePrinceQoL;
 using BluePrinceQoL.Util;
 using MelonLoader;
 using Il2CppHutongGames.PlayMaker;
