@@ -250,10 +250,10 @@ namespace BluePrinceQoL.Features
             var rect = new Rect(x, y, w + o * 2f, h + o * 2f);
 
             _style.normal.textColor = new Color(0f, 0f, 0f, 0.85f);
-            for (int dy = -1; dy <= 1; dy++)
-                for (int dx = -1; dx <= 1; dx++)
+            for (int dx = -1; dx <= 1; dx++)
+                for (int dy = -1; dy <= 1; dy++)
                     if (dx != 0 || dy != 0)
-                        GUI.Label(new Rect(rect.x + dy * o, rect.y + dx * o, rect.width, rect.height), _text, _style);
+                        GUI.Label(new Rect(rect.x + dx * o, rect.y + dy * o, rect.width, rect.height), _text, _style);
             _style.normal.textColor = new Color(1f, 0.97f, 0.88f, 1f);
             GUI.Label(rect, _text, _style);
         }
@@ -308,9 +308,9 @@ namespace BluePrinceQoL.Features
                 default: pivotX = 0.5f; break;
             }
             var rect = _rowRect;
-            var off = new Vector2(Mathf.Clamp01(_posX.Value), 1f - Mathf.Clamp01(_posY.Value));
-            rect.anchorMin = off;
-            rect.anchorMax = off;
+            var anchor = new Vector2(Mathf.Clamp01(_posX.Value), 1f - Mathf.Clamp01(_posY.Value));
+            rect.anchorMin = anchor;
+            rect.anchorMax = anchor;
             rect.pivot = new Vector2(pivotX, 1f);
             rect.anchoredPosition = Vector2.zero;
         }
