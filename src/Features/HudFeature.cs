@@ -382,7 +382,7 @@ namespace BluePrinceQoL.Features
             rowFit.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
             _sunImg = MakeIcon(row, "Sun", _sunSprite, out _sunLayout);
-            _tmp = MakeText(row, DayFsmVarDay, font, mat, color);
+            _tmp = MakeText(row, "Day", font, mat, color);
             _gap = new GameObject("Gap");
             _gap.transform.SetParent(row.transform, false);
             _gap.AddComponent<RectTransform>();
