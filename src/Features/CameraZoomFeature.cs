@@ -373,7 +373,7 @@ public partial class CameraZoomFeature : Feature
         Fsm? fsm = state.Fsm;
         GameObject? go = fsm?.GameObject;
         if (go == null || state.Actions == null) return null;
-        string n = ((UnityEngine.Object)(object)go).name;
+        string n = go.name;
         if (n == PlayerObject)
         {
             if (fsm!.Name != "FSM") return null;
@@ -382,7 +382,7 @@ public partial class CameraZoomFeature : Feature
         if (n == ComputerRoot)
         {
             Transform? p = go.transform.parent;
-            if (p == null || ((UnityEngine.Object)(object)p).name != OverlayName) return null;
+            if (p == null || p.name != OverlayName) return null;
             if (!HasAction<EnableFOVOffsetAction>(state)) return null;
             return new Info { Kind = Kind.ComputerRoot };
         }
@@ -453,7 +453,7 @@ public partial class CameraZoomFeature : Feature
     private static bool IsUnder(GameObject go, string parentName)
     {
         Transform? p = go.transform.parent;
-        return p != null && ((UnityEngine.Object)(object)p).name == parentName;
+        return p != null && p.name == parentName;
     }
 
     /// <summary>
@@ -513,13 +513,13 @@ public partial class CameraZoomFeature : Feature
     {
         if (_fsmScope.TryGetValue(fsm.Pointer, out Scope cached)) return cached;
         Scope result = Scope.Other;
-        string n = ((UnityEngine.Object)(object)go).name;
+        string n = go.name;
         if (n == "Click Trigger" && OpensTerminal(fsm)) result = Scope.Terminal;
         else if (n == PanelCollider && IsUnder(go, PanelRoot)) result = Scope.Utility;
         else if (n == CandleTrigger && IsUnder(go, CandleRoot)) result = Scope.Candle;
         else if (IsSafe(go)) result = Scope.Safe;
         else if (n is "C - Dining Room Dishes" or "Course Trigger" ||
-                 (n.StartsWith("C - ", System.StringComparison.Ordinal) && n.EndsWith("Dish Click", System.StringComparison.Ordinal)))
+                 (n.StartsWith("C - ", StringComparison.Ordinal) && n.EndsWith("Dish Click", StringComparison.Ordinal)))
         {
             if (FsmHooks.PathOf(go).Contains("Dining Room")) result = Scope.Dining;
         }
@@ -530,12 +530,12 @@ public partial class CameraZoomFeature : Feature
     /// <summary>Is the object one of the wall safes (a Digits object under a "Safe" path) or the letter lock?</summary>
     private static bool IsSafe(GameObject go)
     {
-        string n = ((UnityEngine.Object)(object)go).name;
+        string n = go.name;
         if (n == LetterLock) return true;
         Transform? parent = go.transform.parent;
         Transform? digits = n.StartsWith("Digits", StringComparison.Ordinal)
             ? go.transform
-            : n == "First Collider" && parent != null && ((UnityEngine.Object)(object)parent).name.StartsWith("Digits", StringComparison.Ordinal)
+            : n == "First Collider" && parent != null && parent.name.StartsWith("Digits", StringComparison.Ordinal)
                 ? parent
                 : null;
         if (digits == null) return false;
