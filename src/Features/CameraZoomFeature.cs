@@ -244,14 +244,14 @@ public partial class CameraZoomFeature : Feature
     /// <summary>Scale the panel-close wait reset once, on entry of the sender's own state.</summary>
     private void ApplyPanelReset(FsmState state)
     {
-        FsmFloat? resetPw = _resetWait?.time;
+        FsmFloat? resetTime = _resetWait?.time;
         Scope resetScope = _resetScope;
         ClearReset();
-        if (!IsConst(resetPw) || !Active(resetScope)) return;
-        float reset = resetPw!.Value, f = Math.Max(reset * Factor(), Eps);
+        if (!IsConst(resetTime) || !Active(resetScope)) return;
+        float reset = resetTime!.Value, f = Math.Max(reset * Factor(), Eps);
         if (f >= reset) return;
-        AddRestore(_restoreOnEntry, state.Pointer, resetPw, reset);
-        resetPw.Value = f;
+        AddRestore(_restoreOnEntry, state.Pointer, resetTime, reset);
+        resetTime.Value = f;
     }
 
     /// <summary>Scale the constant delays of the state's SendEvent actions.</summary>
