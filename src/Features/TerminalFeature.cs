@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using HarmonyLib;
 using Il2Cpp;
 using Il2CppHutongGames.PlayMaker;
 using Il2CppHutongGames.PlayMaker.Actions;
@@ -9,7 +8,6 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
 using BluePrinceQoL.Util;
-using Object = UnityEngine.Object;
 
 namespace BluePrinceQoL.Features;
 
