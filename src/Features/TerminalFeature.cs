@@ -141,8 +141,7 @@ public partial class TerminalFeature : Feature {
     // The text the typewriter would produce - base text, minus the position tags when it uses
     // rich text, plus the menu numbers when ShowNumbers is on.
     private string FullText(StringTypewriter tw, GameObject owner) {
-        FsmString baseString = tw.baseString;
-        string text = baseString?.Value ?? "";
+        string text = tw.baseString?.Value ?? "";
         if (tw.richText) text = CustomTags.Replace(text, "");
         return _showNumbers.Value ? NumberLabels(owner, text) : text;
     }
@@ -207,21 +206,21 @@ public partial class TerminalFeature : Feature {
         if (state.Name == WordDecoderState) return WaitKind.Instant;
         if (NextState(state) == null) return WaitKind.Leave;
         if (IsLoop(state)) return WaitKind.Leave;
-        bool sealedOff = true, beenWritten = true;
+        bool onlyWait = true, onlyTextWrites = true;
         foreach (FsmStateAction a in state.Actions) {
             if (a == null || !a.Enabled) continue;
             if (a.Pointer == w.Pointer) continue;               // the wait itself
             if (a.TryCast<PlaySound>() != null) continue;       // a beep doesn't count
-            sealedOff = false;
+            onlyWait = false;
             if (a.TryCast<StringTypewriter>() == null && a.TryCast<setTextmeshProText>() == null
                 && a.TryCast<SetPosition>() == null && a.TryCast<SetStringValue>() == null) {
                 SetProperty sp = a.TryCast<SetProperty>();
                 if (sp != null && sp.targetProperty?.PropertyName == "text") continue;
-                beenWritten = false;
+                onlyTextWrites = false;
             }
         }
-        if (sealedOff) return WaitKind.Pause;                   // nothing but the wait
-        return beenWritten ? WaitKind.Instant : WaitKind.Pause; // only text writes: pacing
+        if (onlyWait) return WaitKind.Pause;                    // nothing but the wait
+        return onlyTextWrites ? WaitKind.Instant : WaitKind.Pause; // only text writes: pacing
     }
 
     /// Target of the event the state's wait finishes with - FINISHED by default.
@@ -356,14 +355,14 @@ public partial class TerminalFeature : Feature {
         HashSet<string> used = new();
         foreach (string start in m.Options.Keys) {
             if (used.Contains(start)) continue;
-            string s1 = start; HashSet<string> seen1 = new() { s1 };
+            string top = start; HashSet<string> seen = new() { top };
             while (true) {
-                string p = Step(m, s1, KeyCode.UpArrow, KeyCode.W);
+                string p = Step(m, top, KeyCode.UpArrow, KeyCode.W);
                 if (p == null) break;
-                if (!seen1.Add(p)) { s1 = start; break; } // cyclic: Up wrapped around, the walk's start is the top
-                s1 = p;
+                if (!seen.Add(p)) { top = start; break; } // cyclic: Up wrapped around, the walk's start is the top
+                top = p;
             }
-            List<string> chain = new() { s1 };
+            List<string> chain = new() { top };
             while (true) {
                 string n = Step(m, chain[chain.Count - 1], KeyCode.DownArrow, KeyCode.S);
                 if (n == null || chain.Contains(n)) break;
