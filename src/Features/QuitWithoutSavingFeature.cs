@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using HarmonyLib;
 using Il2Cpp;
 using Il2CppBluePrince.Inputs;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -9,8 +8,7 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
-using IlGameObject = Il2CppSystem.Object;
+using Il2CppObject = Il2CppSystem.Object;
 using Object = UnityEngine.Object;
 
 namespace BluePrinceQoL.Features;
@@ -292,14 +290,14 @@ public class QuitWithoutSavingFeature : Feature
 
             // Widen the hit area to fit the longer label; the labels are right-aligned, so
             // the extra width grows to the left.
-            var currentBox = go.GetComponent<BoxCollider>();
-            var widenTarget = saveQuit.GetComponent<BoxCollider>();
-            if (currentBox != null && widenTarget != null)
+            var box = go.GetComponent<BoxCollider>();
+            var mainBox = saveQuit.GetComponent<BoxCollider>();
+            if (box != null && mainBox != null)
             {
                 float mainWidth = main.GetPreferredValues("SAVE & QUIT").x;
                 float rowWidth = main.GetPreferredValues(RowName).x;
-                Vector3 size = widenTarget.size;
-                Vector3 center = widenTarget.center;
+                Vector3 size = mainBox.size;
+                Vector3 center = mainBox.center;
 
                 float width = mainWidth > 0f ? size.x * rowWidth / mainWidth : size.x * 1.7f;
                 float right = center.x + size.x / 2f;
@@ -308,8 +306,8 @@ public class QuitWithoutSavingFeature : Feature
                 float line = main.GetPreferredValues("A\nA").y - main.GetPreferredValues("A").y;
                 if (line <= 0f) line = 0.706f;
 
-                currentBox.size = new Vector3(width, size.y, size.z);
-                currentBox.center = new Vector3(right - width / 2f, center.y - line, center.z);
+                box.size = new Vector3(width, size.y, size.z);
+                box.center = new Vector3(right - width / 2f, center.y - line, center.z);
             }
 
             var selectable = go.GetComponent<ControllerSelectable>() ??
@@ -365,11 +363,11 @@ public class QuitWithoutSavingFeature : Feature
                 for (int i = 0; i < explanations.childCount; i++) explanations.GetChild(i).gameObject.SetActive(false);
             }
 
-            var tile = explanations?.Find("'Explanation text:'");
-            if (tile != null)
+            var explanation = explanations?.Find("'Explanation text:'");
+            if (explanation != null)
             {
-                tile.gameObject.SetActive(true);
-                Text(tile).text = Warning;
+                explanation.gameObject.SetActive(true);
+                Text(explanation).text = Warning;
             }
 
             var options = root.Find("Options") ?? throw new Exception("dialog has no Options");
@@ -450,7 +448,7 @@ public class QuitWithoutSavingFeature : Feature
     }
 
     private static Il2CppReferenceArray<T> InsertAfter<T>(Il2CppReferenceArray<T> old, T item, T after)
-        where T : IlGameObject
+        where T : Il2CppObject
     {
         int length = old?.Length ?? 0;
         var next = new Il2CppReferenceArray<T>(length + 1);
