@@ -7,7 +7,6 @@
 //
 // Scope: only FSMs on `STAIRS SKIP` objects whose states have exactly the expected shape are edited; anything
 // else gets a single warning and is left vanilla.
-using BluePrinceQoL;
 using BluePrinceQoL.Util;
 using MelonLoader;
 using UnityEngine;
@@ -38,7 +37,7 @@ public partial class StairsWarpFeature : Feature
 
     readonly Dictionary<nint, Plan?> _plans = new();               // per FSM instance, null = not ours / unreadable
     readonly Dictionary<nint, Pending> _restoreOnExit = new();     // per edited state (instance), awaiting restore on exit
-    readonly List<nint> _tmp = new();                              // scratch for the pending-restore sweep
+    readonly List<nint> _exited = new();                           // scratch for the pending-restore sweep
     Pending? _restoreAfterEnter;
     Current? _cur;                                                 // the warp in flight
     int _syncFrames;                                               // Physics.SyncTransforms frames left (settle teleports)
@@ -100,9 +99,9 @@ public partial class StairsWarpFeature : Feature
         // Restore the edits of the states that have been left.
         if (_restoreOnExit.Count > 0)
         {
-            _tmp.Clear();
-            foreach (var (p, pend) in _restoreOnExit) if (!pend.State.Active) _tmp.Add(p);
-            foreach (var p in _tmp)
+            _exited.Clear();
+            foreach (var (p, pend) in _restoreOnExit) if (!pend.State.Active) _exited.Add(p);
+            foreach (var p in _exited)
             {
                 Restore(_restoreOnExit[p]);
                 _restoreOnExit.Remove(p);
@@ -182,9 +181,9 @@ public partial class StairsWarpFeature : Feature
             Restore(pend);
             return;
         }
-        var holder = PendingOnExit(state);
-        Set(holder, plan.FadeOut.time, fadeOut);
-        Set(holder, plan.Wait.time, waitEnd);
+        var onExit = PendingOnExit(state);
+        Set(onExit, plan.FadeOut.time, fadeOut);
+        Set(onExit, plan.Wait.time, waitEnd);
         _restoreAfterEnter = pend.Floats.Count > 0 ? pend : null;
 
         _cur = new Current
@@ -403,7 +402,7 @@ public partial class StairsWarpFeature : Feature
     static bool IsWarp(FsmState s)
     {
         if (s?.Actions == null) return false;
-        int i = 0;
+        int positions = 0;
         foreach (var action in s.Actions)
         {
             if (action == null || !action.Enabled) continue;
@@ -411,7 +410,7 @@ public partial class StairsWarpFeature : Feature
             if (sp != null)
             {
                 if (sp.everyFrame) return false;
-                i++;
+                positions++;
                 continue;
             }
             var sr = action.TryCast<SetRotation>();
@@ -424,7 +423,7 @@ public partial class StairsWarpFeature : Feature
                     && action.TryCast<GetRotation>() == null && action.TryCast<SetFsmInt>() == null)
                 return false;
         }
-        if (i == 0) return false;
+        if (positions == 0) return false;
         return OnlyFinished(s);
     }
 
