@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using Il2Cpp;
 using Il2CppBluePrince.UI;
 using Il2CppHutongGames.PlayMaker;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -37,7 +35,7 @@ public class DartsEquationFeature : Feature
     private MelonLoader.MelonPreferences_Entry<string> _fontPref = null!;
     private MelonLoader.MelonPreferences_Entry<bool> _redOdd = null!;
 
-    private const string Collider = "Darts - First Collider";
+    private const string ColliderName = "Darts - First Collider";
     private const string BoardPath = "Dartboard New";
 
     private readonly List<Renderer> _numbers = new();
@@ -72,7 +70,7 @@ public class DartsEquationFeature : Feature
         var go = state.Fsm?.GameObject;
         if (go == null) return;
         if (state.Fsm.Name == "Billiards") { SeeNumber(go); return; }
-        if (go.name != Collider || state.Fsm.Name != "FSM") return;
+        if (go.name != ColliderName || state.Fsm.Name != "FSM") return;
         var inStage = state.Name is "Camera Move 2" or "Wait for Exit 2";
         // A different board means a different puzzle.
         if (inStage && _collider != go) { _board = null; _raw = null; }
@@ -174,19 +172,19 @@ public class DartsEquationFeature : Feature
             _layoutText = _text; _layoutSize = size;
             // The wrapped size gives the width and total height; a single short line's
             // height gives the line pitch, so the number of lines can be counted.
-            var opts = _tmp!.GetPreferredValues(_text, Screen.width * 0.9f, 0);
+            var wrapped = _tmp!.GetPreferredValues(_text, Screen.width * 0.9f, 0);
             var line = _tmp!.GetPreferredValues("+0", 0, 0).y;
-            _layoutWidth = Mathf.Min(opts.x, Screen.width * 0.9f);
-            _layoutLines = line > 0 ? Mathf.Max(1, Mathf.RoundToInt(opts.y / line)) : 1;
+            _layoutWidth = Mathf.Min(wrapped.x, Screen.width * 0.9f);
+            _layoutLines = line > 0 ? Mathf.Max(1, Mathf.RoundToInt(wrapped.y / line)) : 1;
         }
         var width = _layoutWidth;
-        var rows = _layoutLines * size * 0.95f + size * 0.3f;
+        var height = _layoutLines * size * 0.95f + size * 0.3f;
 
         var a = new Vector2(0.5f, 1f - Mathf.Clamp01(_posY.Value));
         _panel!.anchorMin = a; _panel.anchorMax = a;
         _panel.pivot = new Vector2(0.5f, 0.5f);
         _panel.anchoredPosition = Vector2.zero;
-        _panel.sizeDelta = new Vector2(width + 2f * hpad, rows);
+        _panel.sizeDelta = new Vector2(width + 2f * hpad, height);
         var r = _tmp.rectTransform;
         r.anchorMin = Vector2.zero; r.anchorMax = Vector2.one;
         r.offsetMin = new Vector2(hpad, 0f); r.offsetMax = new Vector2(-hpad, 0f);
@@ -327,8 +325,8 @@ public class DartsEquationFeature : Feature
         if (parts.Length < 2) return "";
 
         var start = parts[0];
-        var st = start.Length >= 3 ? start[2] : 'B';        // operator group the bullseye wraps
-        var se = start.Length >= 4 ? start[3..] : "E";      // bullseye shape, E for none
+        var wrapGroup = start.Length >= 3 ? start[2] : 'B'; // operator group the bullseye wraps
+        var shape = start.Length >= 4 ? start[3..] : "E";   // bullseye shape, E for none
 
         var marks = new Dictionary<int, string>(); // number -> mark; X = crossed out
         var slots = new SortedDictionary<char, List<Sector>>(); // ring -> its sectors
@@ -354,8 +352,8 @@ public class DartsEquationFeature : Feature
             foreach (var s in list)
             {
                 var (op, col, g) = Op(s.Type);
-                marks.TryGetValue(s.Number, out var target);
-                var num = Number(s.Number, target);
+                marks.TryGetValue(s.Number, out var mark);
+                var num = Number(s.Number, mark);
                 if (s.Type is "3" or "1") num += "/3";
                 var term = new StringBuilder();
                 if (first && g is 'D' or 'M') term.Append("0 "); // a leading × would be a syntax error
@@ -364,14 +362,14 @@ public class DartsEquationFeature : Feature
                 if (!first) term.Append(' ');
                 term.Append(num);
                 first = false;
-                if (target == "X") sb.Append("<color=#9A9A9A><s>").Append(StripColors(term.ToString())).Append("</s></color>");
+                if (mark == "X") sb.Append($"<color={ColCrossed}><s>").Append(StripColors(term.ToString())).Append("</s></color>");
                 else
                 {
                     sb.Append(term);
-                    if (g == st) wrap = true;
+                    if (g == wrapGroup) wrap = true;
                 }
             }
-            if (wrap) Bullseye(sb, se, ColorOf(st));
+            if (wrap) Bullseye(sb, shape, ColorOf(wrapGroup));
         }
         return sb.ToString();
     }
