@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BluePrinceQoL.Util;
-using HarmonyLib;
 using Il2CppHutongGames.PlayMaker;
 using Il2CppHutongGames.PlayMaker.Actions;
 using UnityEngine;
