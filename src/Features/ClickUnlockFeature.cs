@@ -153,18 +153,18 @@ namespace BluePrinceQoL.Features
             Fsm draft = DraftFsm();
             if (draft == null)
                 return "DRAFT UI not found";
-            string ds = draft.ActiveStateName;
-            if (ds != DraftIdleState)
-                return "DRAFT UI in '" + ds + "'";
+            string draftState = draft.ActiveStateName;
+            if (draftState != DraftIdleState)
+                return "DRAFT UI in '" + draftState + "'";
 
             if (p.Kind == Kind.Gm)
             {
                 Fsm fsm = _playerFsm ?? (_playerFsm = FsmUtil.Find(PlayerPath, "FSM")?.Fsm);
                 if (fsm == null)
                     return "player FSM not found";
-                string ps = fsm.ActiveStateName;
-                if (ps == null || !PlayerUnlockedStates.Contains(ps))
-                    return "player in '" + ps + "'";
+                string playerState = fsm.ActiveStateName;
+                if (playerState == null || !PlayerUnlockedStates.Contains(playerState))
+                    return "player in '" + playerState + "'";
                 FsmBool frozen = fsm.Variables?.GetFsmBool("currently frozen");
                 if (frozen != null && frozen.Value)
                     return "player frozen";
