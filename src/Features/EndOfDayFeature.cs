@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Il2CppHutongGames.PlayMaker;
 using Il2CppHutongGames.PlayMaker.Actions;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using BluePrinceQoL.Util;
 using MelonLoader;
 using UnityEngine;
