@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Il2Cpp;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppHutongGames.PlayMaker;
 using Il2CppHutongGames.PlayMaker.Actions;
 using UnityEngine;
@@ -200,11 +198,9 @@ public class DigSpeedFeature : Feature
     private void Restore(nint ptr, Pending p)
     {
         _pending.Remove(ptr);
-        foreach (var (Field, Orig) in p.Floats)
+        foreach (var (field, orig) in p.Floats)
         {
-            var f = Field;
-            float o = Orig;
-            try { f.Value = o; } catch { }
+            try { field.Value = orig; } catch { }
         }
     }
 
