@@ -160,17 +160,17 @@ public class DigSpeedFeature : Feature
     private bool Scale(FsmState state, float f)
     {
         Pending? p = null;
-        float orig = 0;
+        float longest = 0;
         foreach (var a in state.Actions)
         {
             if (a == null || !a.Enabled) continue;
             FsmFloat t;
-            float minV;
+            float min;
             var wait = a.TryCast<Wait>();
             if (wait != null)
             {
                 t = wait.time;
-                minV = MinHold;
+                min = MinHold;
             }
             else
             {
@@ -178,19 +178,19 @@ public class DigSpeedFeature : Feature
                 t = fo != null ? fo.time
                     : a.TryCast<CameraFadeIn>()?.time!;
                 if (t == null) continue;
-                minV = MinFade;
+                min = MinFade;
             }
             if (!IsConst(t)) continue;
-            float f0 = t.Value;
-            float f1 = Math.Max(f0 * f, minV);
-            if (f1 >= f0) continue;
+            float orig = t.Value;
+            float shortened = Math.Max(orig * f, min);
+            if (shortened >= orig) continue;
             p ??= new Pending { State = state };
-            p.Floats.Add((t, f0));
-            t.Value = f1;
-            orig = Math.Max(orig, f0);
+            p.Floats.Add((t, orig));
+            t.Value = shortened;
+            longest = Math.Max(longest, orig);
         }
         if (p == null) return false;
-        p.Deadline = Time.time + orig + RestoreMargin;
+        p.Deadline = Time.time + longest + RestoreMargin;
         _pending[state.Pointer] = p;
         return true;
     }
