@@ -176,9 +176,9 @@ namespace BluePrinceQoL.Features
                         continue;
                     }
                     // The animator runs faster by the same factor.
-                    var kick = action.TryCast<SetAnimatorSpeed>();
-                    if (kick != null && !kick.speed.IsNone && kick.speed.Value > 0f)
-                        _durations.Set(kick.speed, kick.speed.Value * speed);
+                    var animatorSpeed = action.TryCast<SetAnimatorSpeed>();
+                    if (animatorSpeed != null && !animatorSpeed.speed.IsNone && animatorSpeed.speed.Value > 0f)
+                        _durations.Set(animatorSpeed.speed, animatorSpeed.speed.Value * speed);
                 }
                 else
                 {
