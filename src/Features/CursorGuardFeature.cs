@@ -70,10 +70,10 @@ namespace BluePrinceQoL.Features
         }
 
         private static readonly Plan Nothing = new Plan();
-        // how long after the main menu loads its pointer is watched
         private const string MenuMouseManager = "MOUSE MANAGER";
         private const string MenuIdleState = "Cursor Check";
         private const int MenuPointerCursor = 1;
+        // how long after the main menu loads its pointer is watched
         private const float MenuWatch = 30f;
         // menu FSM states that hide the pointer; entering one forces a redraw
         private readonly System.ValueTuple<string, string>[] _menuHiders = new[]
