@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using Il2CppDG.Tweening;
 using Il2CppHutongGames.PlayMaker;
 using Il2CppHutongGames.PlayMaker.Actions;
-using Il2CppInterop.Runtime;
-using MelonLoader;
 using UnityEngine;
 using Il2Cpp;
-using Il2CppPlayMaker = Il2CppHutongGames.PlayMaker;
 using BluePrinceQoL.Util;
-using Feature = BluePrinceQoL.Features.Feature;
 
 namespace BluePrinceQoL.Features;
 
@@ -39,13 +35,13 @@ public partial class IntroSkipFeature : Feature
     // Camera fade and Wait actions of the day's camera state.
     private readonly StateDurations _durations = new StateDurations();
     // The day's blessing/curse/dare presentation; day.Finished waits on it.
-    private readonly List<Il2CppPlayMaker.Fsm> _startup = new List<Il2CppPlayMaker.Fsm>();
+    private readonly List<Fsm> _startup = new List<Fsm>();
     private float _heldSince = -1f;   // start of a startup-gated hold (log on release)
     private float _armedUntil = -1f;
     private readonly List<(DotweenMoveTransformTo action, float duration, float delay)> _zeroed =
         new List<(DotweenMoveTransformTo, float, float)>();
-    private Il2CppPlayMaker.FsmState _tweenState;
-    private Il2CppPlayMaker.Fsm _dayFsm;
+    private FsmState _tweenState;
+    private Fsm _dayFsm;
     private string _dayStateName;
     private float _dayDeadline;
     private int _syncFrames;
@@ -53,7 +49,7 @@ public partial class IntroSkipFeature : Feature
     // The day-start pacing Wait. The FSM only exits via Finished, so we shrink it
     // to the hold and use it as the "day is ready" signal: release the camera once
     // blessing/dare setup is in.
-    private Il2CppPlayMaker.FsmFloat _wait;
+    private FsmFloat _wait;
     private float _waitVanilla;
 
     private bool _warnedCamIntro, _warnedNoActions, _warnedComplete, _warnedStuck;
