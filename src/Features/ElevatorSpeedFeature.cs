@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Il2CppHutongGames.PlayMaker;
-using Il2CppInterop.Runtime;
 using BluePrinceQoL.Util;
 using MelonLoader;
 using UnityEngine;

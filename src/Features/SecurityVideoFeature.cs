@@ -1,7 +1,6 @@
 using BluePrinceQoL.Util;
 using Il2CppHutongGames.PlayMaker;
 using Il2CppHutongGames.PlayMaker.Actions;
-using MelonLoader;
 using UnityEngine;
 
 namespace BluePrinceQoL.Features
