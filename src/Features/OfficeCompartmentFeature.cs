@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Il2Cpp;
 using Il2CppHutongGames.PlayMaker;
 using Il2CppHutongGames.PlayMaker.Actions;
-using Il2CppInterop.Runtime;
 using BluePrinceQoL.Util;
 using UnityEngine;
 
@@ -96,7 +95,7 @@ public class OfficeCompartmentFeature : Feature
                 continue;
 
             var move = action.TryCast<DotweenMoveTransformTo>();
-            if (move != null && (move.isSpeedBased == null || ((NamedVariable)move.isSpeedBased).IsNone || !move.isSpeedBased.Value))
+            if (move != null && (move.isSpeedBased == null || move.isSpeedBased.IsNone || !move.isSpeedBased.Value))
             {
                 _durations.Scale(move.duration, factor, MinDur, "move");
                 _durations.Scale(move.setDelay, factor, 0f);

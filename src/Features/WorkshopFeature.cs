@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using BluePrinceQoL.Util;
 using Il2CppHutongGames.PlayMaker;
 using Il2CppHutongGames.PlayMaker.Actions;
-using Il2CppInterop.Runtime.InteropTypes;
 using MelonLoader;
 using UnityEngine;
 
@@ -146,7 +145,7 @@ public class WorkshopFeature : Feature
     /// CameraFadeOut and a Wait is an assemble; one with a CameraFadeIn is a reveal.
     private Kind KindOf(FsmState state)
     {
-        var ptr = ((Il2CppObjectBase)state).Pointer;
+        var ptr = state.Pointer;
         if (_kinds.TryGetValue(ptr, out var cached)) return cached;
         var kind = Kind.None;
         var fsm = state.Fsm;
