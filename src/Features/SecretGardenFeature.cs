@@ -72,8 +72,8 @@ namespace BluePrinceQoL.Features
                         if (action.TryCast<DotweenRotateTransformTo>() is {} gear && !IsSpeedBased(gear.isSpeedBased))
                             _durations.Scale(gear.duration, scale, MinDur, "gear");
                         // and the waits between / around them
-                        else if (action.TryCast<Wait>() is {} g0)
-                            _durations.Scale(g0.time, scale, MinDur, "Wait");
+                        else if (action.TryCast<Wait>() is {} wait)
+                            _durations.Scale(wait.time, scale, MinDur, "Wait");
                         break;
                     case Kind.GearFade:
                         if (action.TryCast<CameraFadeOut>() is {} cfo) _durations.Scale(cfo.time, scale, MinDur, "FadeOut");
@@ -85,7 +85,7 @@ namespace BluePrinceQoL.Features
                             _durations.Scale(arrow.time, scale, MinDur, "arrow");
                         break;
                     case Kind.NicheWait:
-                        if (action.TryCast<Wait>() is {} gw) _durations.Scale(gw.time, scale, MinDur, "Wait");
+                        if (action.TryCast<Wait>() is {} nicheWait) _durations.Scale(nicheWait.time, scale, MinDur, "Wait");
                         break;
                     case Kind.NicheTurn:
                         // the niche’s own spin
