@@ -53,7 +53,7 @@ namespace BluePrinceQoL.Features
         private float _savedScale;
         private bool _muteVo;
         private AudioSource _vo;
-        private readonly List<nint> _keysToRestore = new List<nint>();
+        private readonly List<nint> _toRestore = new List<nint>();
 
         private sealed class Pending
         {
@@ -230,17 +230,17 @@ namespace BluePrinceQoL.Features
             // restore the actions of states that are no longer active (or are gone)
             if (_pending.Count > 0)
             {
-                _keysToRestore.Clear();
+                _toRestore.Clear();
                 foreach (var kv in _pending)
                 {
                     bool alive;
                     try { alive = kv.Value.State.Active; } catch { alive = false; }
                     if (!alive)
                     {
-                        _keysToRestore.Add(kv.Key);
+                        _toRestore.Add(kv.Key);
                     }
                 }
-                foreach (var k in _keysToRestore)
+                foreach (var k in _toRestore)
                 {
                     Restore(k, _pending[k]);
                 }
@@ -378,9 +378,9 @@ namespace BluePrinceQoL.Features
             {
                 return;
             }
-            _keysToRestore.Clear();
-            _keysToRestore.AddRange(_pending.Keys);
-            foreach (var k in _keysToRestore)
+            _toRestore.Clear();
+            _toRestore.AddRange(_pending.Keys);
+            foreach (var k in _toRestore)
             {
                 Restore(k, _pending[k]);
             }

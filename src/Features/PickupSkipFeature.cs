@@ -121,7 +121,7 @@ namespace BluePrinceQoL.Features
         private readonly Dictionary<nint, Plan> _plans = new();
         private readonly Dictionary<nint, FsmInfo> _fsms = new();
         private readonly Dictionary<nint, Pending> _pending = new();
-        private readonly List<nint> _restoreKeys = new();
+        private readonly List<nint> _toRestore = new();
 
         private readonly List<(FsmState, Fsm, int, float)> _clicks = new();
         private readonly List<(FsmState, Fsm, string, int)> _finishes = new();
@@ -527,9 +527,9 @@ namespace BluePrinceQoL.Features
 
         private void RestoreAll()
         {
-            _restoreKeys.Clear();
-            _restoreKeys.AddRange(_pending.Keys);
-            foreach (var k in _restoreKeys)
+            _toRestore.Clear();
+            _toRestore.AddRange(_pending.Keys);
+            foreach (var k in _toRestore)
                 Restore(k, _pending[k]);
         }
 

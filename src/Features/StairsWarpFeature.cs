@@ -37,7 +37,7 @@ public partial class StairsWarpFeature : Feature
 
     readonly Dictionary<nint, Plan?> _plans = new();               // per FSM instance, null = not ours / unreadable
     readonly Dictionary<nint, Pending> _restoreOnExit = new();     // per edited state (instance), awaiting restore on exit
-    readonly List<nint> _exited = new();                           // scratch for the pending-restore sweep
+    readonly List<nint> _toRestore = new();                        // scratch for the pending-restore sweep
     Pending? _restoreAfterEnter;
     Current? _cur;                                                 // the warp in flight
     int _syncFrames;                                               // Physics.SyncTransforms frames left (settle teleports)
@@ -99,9 +99,9 @@ public partial class StairsWarpFeature : Feature
         // Restore the edits of the states that have been left.
         if (_restoreOnExit.Count > 0)
         {
-            _exited.Clear();
-            foreach (var (p, pend) in _restoreOnExit) if (!pend.State.Active) _exited.Add(p);
-            foreach (var p in _exited)
+            _toRestore.Clear();
+            foreach (var (p, pend) in _restoreOnExit) if (!pend.State.Active) _toRestore.Add(p);
+            foreach (var p in _toRestore)
             {
                 Restore(_restoreOnExit[p]);
                 _restoreOnExit.Remove(p);
