@@ -26,9 +26,9 @@ public class BootSkipFeature : Feature
     private const string SceneName = "Main Menu";
     private const string MenuSystem = "Menu System";
 
-    // The FSM states that run the slate sequences, and the logo objects activated across them.
     // Time given to each slate wait/fade.
     private const float SlateTime = 0.05f;
+    // The FSM states that run the slate sequences, and the logo objects activated across them.
     private static readonly HashSet<string> SlateStates = new() { "State 3", "Logo Slates", "State 6", "State 7", "State 8" };
     private static readonly HashSet<string> LogoObjects = new() { "Dogubomb", "Raw Fury" };
 

@@ -145,11 +145,9 @@ public class DartsEquationFeature : Feature
         catch (Exception e) { _menuCheckBroken = true; Core.Log.Warning($"[{Name}] menu detection failed, disabling it: {e.Message}"); return false; }
     }
 
-#pragma warning disable CS0649
     private Il2CppTMPro.TextMeshProUGUI? _tmp;
     private RectTransform? _panel;
     private GameObject? _root;
-#pragma warning restore CS0649
 
     private void Sync(bool show)
     {

@@ -244,7 +244,6 @@ public partial class TerminalFeature : Feature {
         }
         return false;
     }
-#pragma warning restore CA1416
 
     // ---------------- per-frame: detection + input ----------------
     private static readonly KeyCode[] DigitKeys = {
